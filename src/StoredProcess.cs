@@ -17,6 +17,7 @@ using com.garretra.prompts.definitions;
 using GARRETRA.BI.Utilities;
 using design = GARRETRA.BI.StoredProcessService.Design;
 using ExecutionContext = GARRETRA.BI.StoredProcessService.Exec.ExecutionContext;
+using LogicalServer = GARRETRA.BI.Metadata.PublicTypes.LogicalServer;
 
 namespace GARRETRA.BI.StoredProcessService
 {
@@ -47,7 +48,7 @@ namespace GARRETRA.BI.StoredProcessService
 				Data.DataSourceOrTarget ds = Data.DataSourceOrTarget.ConvertFromDesign((design.Data.DataSourceOrTarget)_base.DataSources[name]);
 				_dataSources.Add(name, ds);
 				// create a stream writer for each data source
-				CreateStreamWriter(ds);
+				CreateStreamWriter((GenericSourceOrTarget)ds);
 			}
 			foreach (String name in _base.DataTargets.Keys)
 			{
@@ -55,7 +56,7 @@ namespace GARRETRA.BI.StoredProcessService
 				Data.DataSourceOrTarget dt = Data.DataSourceOrTarget.ConvertFromDesign((design.Data.DataSourceOrTarget)_base.DataTargets[name]);
 				_dataTargets.Add(name, dt);
 				// Both IN and OUT targets need stream readers to retrieve the data
-				CreateStreamReader(dt);
+				CreateStreamReader((GenericSourceOrTarget)dt);
 			}
 			foreach (String name in _base.OutputParameters.Keys)
 			{

@@ -282,7 +282,7 @@ namespace GARRETRA.BI.StoredProcessService.Exec
             {
                 return _resultPackage;
             }
-            if (!((_executionContext.ResultType == ResultType.Archive) || (_executionContext.ResultType == ResultType.TransientPackage)))
+            if (!((_executionContext.ResultType == ResultType.ArchivePackage) || (_executionContext.ResultType == ResultType.TransientPackage)))
                 throw new NotSupportedException(Localize.Text("This stored process does not generate a result package"));
             
             if (_executionContext.StoredProcess.ServerType == StoredProcess.ServerTypes.StoredProcess)
@@ -344,7 +344,7 @@ namespace GARRETRA.BI.StoredProcessService.Exec
             // _resultPackage null ends in NotSupportedException.
             get
             {
-                if (!((_executionContext.ResultType == ResultType.Archive) || (_executionContext.ResultType == ResultType.TransientPackage)))
+                if (!((_executionContext.ResultType == ResultType.ArchivePackage) || (_executionContext.ResultType == ResultType.TransientPackage)))
                     throw new NotSupportedException(Localize.Text("Result is not an Archive or Transient package, there is no results package to return"));
                 if (_resultPackage != null)
                 {
@@ -355,7 +355,7 @@ namespace GARRETRA.BI.StoredProcessService.Exec
 
                 if (_executionContext.StoredProcess.ServerType == StoredProcess.ServerTypes.Workspace)
                 {
-                    if (_executionContext.ResultType == ResultType.Archive)
+                    if (_executionContext.ResultType == ResultType.ArchivePackage)
                     {
                         _resultPackage = GetResultFromArchive();
                     }
@@ -567,7 +567,7 @@ namespace GARRETRA.BI.StoredProcessService.Exec
                         else
                             sps.ExecuteWithResults(_executionContext.StoredProcess.SourceCodeFileName, sb.ToString(), out _resultPackage);
                     }
-                    else if (_executionContext.ResultType == ResultType.Archive)
+                    else if (_executionContext.ResultType == ResultType.ArchivePackage)
                     {
                         if (sps1_1 != null) {
                             // The archive path is set on the service before the execute call, so

@@ -11,7 +11,7 @@ using GARRETRA.BI.StoredProcessService.SupportClasses;
 using GARRETRA.BI.Metadata;
 using GARRETRA.BI.Metadata.PublicTypes;
 using com.garretra.prompts;
-using com.garretra.prompts.definition;
+using com.garretra.prompts.definitions;
 using com.garretra.prompts.groups;
 using ResultType = GARRETRA.BI.StoredProcessService.Exec.ResultType;
 
@@ -227,11 +227,11 @@ namespace GARRETRA.BI.StoredProcessService.Exec
             {
                 if (key.Equals("_HTTP_PASSWORD"))
                 {
-                    Utils.Log.InfoFormat("Overriding prompt %s, with new value");
+                    Utils.Log.InfoFormat("Overriding prompt {0}, with new value", key);
                 }
                 else
                 {
-                    Utils.Log.InfoFormat("Overriding prompt %s, setting value to %s", key, value);
+                    Utils.Log.InfoFormat("Overriding prompt {0}, setting value to {1}", key, value);
                 }
                 dict[key] = value;
             }
@@ -562,7 +562,7 @@ namespace GARRETRA.BI.StoredProcessService.Exec
             // space.
             SetHintValue(prompts, "_CLIENT", hintClient + "; " + netVersionNote + "; " + osNameNote);
 
-            if (ResultType == ResultType.Status ||
+            if (ResultType == ResultType.ArchivePackage ||
                 (ResultType == ResultType.TransientPackage && StoredProcess.ServerType == StoredProcess.ServerTypes.StoredProcess)
             )
             {

@@ -93,14 +93,14 @@ namespace GARRETRA.BI.StoredProcessService.Exec
 
     public class ExecutionStatusEventArgs : EventArgs
     {
-        private StoredProcessService.Execution.ExecutionStatusOptions _executionStatus;
-        public ExecutionStatusEventArgs(StoredProcessService.Execution.ExecutionStatusOptions executionStatus)
+        private Execution.ExecutionStatusOptions _executionStatus;
+        public ExecutionStatusEventArgs(Execution.ExecutionStatusOptions executionStatus)
             : base()
         {
             _executionStatus = executionStatus;
         }
 
-        public StoredProcessService.Execution.ExecutionStatusOptions ExecutionStatus
+        public Execution.ExecutionStatusOptions ExecutionStatus
         {
             get { return _executionStatus; }
         }

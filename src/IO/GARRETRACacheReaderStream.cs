@@ -20,7 +20,7 @@ namespace GARRETRA.BI.StoredProcessService.IO
 
         private bool _headersProcessed = false;
 
-        internal GARRETRACacheReaderStream(CacheReader sasrdr, ExecutionContext executionContext, bool multipass)
+        internal GARRETRACacheReaderStream(CacheReader sasrdr, Exec.ExecutionContext executionContext, bool multipass)
             : base(executionContext, multipass)
         {
             _cacheRdr = sasrdr;
