@@ -1,0 +1,3 @@
+%let TOTAL=42;
+Region=&REGION. Factor=&FACTOR
+&INDATA
