@@ -1,0 +1,2 @@
+Input=&INPUT Other=&OTHER
+Region=&REGION
