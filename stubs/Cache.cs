@@ -51,11 +51,17 @@ namespace StandIns
         }
 
         /// <summary>
-        /// Waits until the writer has finished; false when the run was cancelled first.
+        /// Waits until the writer has finished; false when the run was cancelled first (looked at
+        /// every 100 ms, as a server notices an abort between its own steps).
         /// </summary>
         internal bool WaitComplete(WaitHandle cancelled)
         {
-            return WaitHandle.WaitAny(new WaitHandle[] { _complete, cancelled }) == 0;
+            while (!_complete.WaitOne(100))
+            {
+                if (cancelled.WaitOne(0))
+                    return false;
+            }
+            return true;
         }
 
         /// <summary>

@@ -4,6 +4,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.RegularExpressions;
 using GARRETRA;
@@ -23,9 +24,7 @@ namespace StandIns
             out Array names, out Array typeNames, out Array typeCategories, out Array sizes, out Array modTimes, out Array engines)
         {
             DirectoryInfo dir = new DirectoryInfo(directory);
-            if (!dir.Exists)
-                throw new DirectoryNotFoundException(directory);
-            FileSystemInfo[] members = dir.GetFileSystemInfos();
+            FileSystemInfo[] members = Com.Call(() => dir.GetFileSystemInfos());
             Array.Sort(members, (a, b) => string.CompareOrdinal(a.Name, b.Name));
             int n = members.Length;
             string[] memberNames = new string[n], types = new string[n], memberEngines = new string[n];
@@ -62,16 +61,19 @@ namespace StandIns
         {
             string path = Path.Combine(parentName, name);
             if (Directory.Exists(path) || File.Exists(path))
-                throw new IOException(path + " already exists.");
-            Directory.CreateDirectory(path);
+                throw new COMException(path + " already exists.");
+            Com.Call(() => Directory.CreateDirectory(path));
         }
 
         public void RenameFile(string oldName, string newName)
         {
-            if (Directory.Exists(oldName))
-                Directory.Move(oldName, newName);
-            else
-                File.Move(oldName, newName);
+            Com.Call(() =>
+            {
+                if (Directory.Exists(oldName))
+                    Directory.Move(oldName, newName);
+                else
+                    File.Move(oldName, newName);
+            });
         }
 
         /// <summary>
@@ -79,12 +81,15 @@ namespace StandIns
         /// </summary>
         public void DeleteFile(string name)
         {
-            if (Directory.Exists(name))
-                Directory.Delete(name);
-            else if (File.Exists(name))
-                File.Delete(name);
-            else
-                throw new FileNotFoundException(name);
+            Com.Call(() =>
+            {
+                if (Directory.Exists(name))
+                    Directory.Delete(name);
+                else if (File.Exists(name))
+                    File.Delete(name);
+                else
+                    throw new FileNotFoundException(name);
+            });
         }
 
         /// <summary>
@@ -93,7 +98,7 @@ namespace StandIns
         public Fileref AssignFileref(string name, string engine, string physicalName, string options, out string assignedName)
         {
             if (engine != "DISK")
-                throw new NotSupportedException("Only the DISK engine is supported.");
+                throw new COMException("Only the DISK engine is supported.");
             Match encoding = Regex.Match(options ?? "", @"encoding\s*=\s*""?([\w-]+)", RegexOptions.IgnoreCase);
             assignedName = name.Length > 0 ? name : "#LN" + System.Threading.Interlocked.Increment(ref _filerefCount).ToString("00000");
             return Com.Wrap<Fileref>(new FilerefImpl(physicalName,
@@ -147,9 +152,10 @@ namespace StandIns
             }
             catch (Exception e)
             {
-                _statusMessage = e.Message;
-                _statusValue = e.HResult;
-                throw;
+                COMException failure = Com.Failure(e);
+                _statusMessage = failure.Message;
+                _statusValue = failure.ErrorCode;
+                throw failure;
             }
         }
     }

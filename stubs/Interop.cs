@@ -68,5 +68,33 @@ namespace StandIns
                 Marshal.Release(p);
             }
         }
+
+        /// <summary>
+        /// Runs a server call; a failure reaches the caller as a COMException, as from a server.
+        /// </summary>
+        internal static T Call<T>(Func<T> call)
+        {
+            try
+            {
+                return call();
+            }
+            catch (Exception e) when (!(e is COMException || e is System.Threading.ThreadAbortException))
+            {
+                throw Failure(e);
+            }
+        }
+
+        /// <summary>
+        /// A server's error for a failure: an HRESULT of the interface facility, so the caller sees a COMException.
+        /// </summary>
+        internal static COMException Failure(Exception e)
+        {
+            return new COMException(e.Message, unchecked((int)0x80040000) | (e.HResult & 0xFFFF));
+        }
+
+        internal static void Call(Action call)
+        {
+            Call<object>(() => { call(); return null; });
+        }
     }
 }

@@ -5,6 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Text;
+using System.Runtime.InteropServices;
 using System.Threading;
 using GARRETRACache;
 using GARRETRAStoredProcess;
@@ -48,7 +49,7 @@ namespace StandIns
                 lock (Sessions)
                 {
                     if (!Sessions.ContainsKey(sessionId))
-                        throw new ArgumentException("Unknown session " + sessionId);
+                        throw new COMException("Unknown session " + sessionId);
                 }
             }
             List<KeyValuePair<string, string>> pairs = new List<KeyValuePair<string, string>>();
@@ -128,6 +129,11 @@ namespace StandIns
         /// </summary>
         public void Execute(out string newSessionId)
         {
+            newSessionId = Com.Call(() => Run());
+        }
+
+        private string Run()
+        {
             try
             {
                 Dictionary<string, string> start = new Dictionary<string, string>();
@@ -159,14 +165,14 @@ namespace StandIns
                         output.SetProperty(h.Key, h.Value);
                     output.Append(Encoding.UTF8.GetBytes(_run.Output));
                 }
-                newSessionId = "";
                 if (_inSession || !string.IsNullOrEmpty(_run.Get("_SESSION_TIMEOUT")))
                 {
                     lock (_server.Sessions)
                         _server.Sessions[_sessionId] = _run.Variables;
                     if (!_inSession)
-                        newSessionId = _sessionId;
+                        return _sessionId;
                 }
+                return "";
             }
             finally
             {

@@ -4,6 +4,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Runtime.InteropServices;
 using System.Threading;
 using GARRETRA;
 
@@ -136,7 +137,7 @@ namespace StandIns
             set
             {
                 if (value == null || !value.StartsWith("file:"))
-                    throw new ArgumentException("Repository must be file:<directory>.");
+                    throw new COMException("Repository must be file:<directory>.");
                 _directory = value.Substring("file:".Length);
             }
         }
@@ -171,7 +172,7 @@ namespace StandIns
 
         private ProgramRun Run(string name, List<KeyValuePair<string, string>> pairs)
         {
-            ProgramRun run = _languageService.Run(_directory, name, pairs);
+            ProgramRun run = Com.Call(() => _languageService.Run(_directory, name, pairs));
             if (!string.IsNullOrEmpty(_archivePath))
                 File.WriteAllText(_archivePath, run.Output);
             return run;
@@ -244,8 +245,8 @@ namespace StandIns
         public ResultPackage BrowseResultPackage(string type, string path, ref Array keywords)
         {
             if (type != "ARCHIVE")
-                throw new NotSupportedException("Only ARCHIVE packages can be browsed.");
-            return Com.Wrap<ResultPackage>(new ResultPackageImpl(File.ReadAllText(path)));
+                throw new COMException("Only ARCHIVE packages can be browsed.");
+            return Com.Wrap<ResultPackage>(new ResultPackageImpl(Com.Call(() => File.ReadAllText(path))));
         }
     }
 

@@ -1,0 +1,2 @@
+Note=&NOTE
+Program=&_PROGRAM
