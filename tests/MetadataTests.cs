@@ -216,12 +216,12 @@ namespace Tests
         public void OrdersAndComparesByPath()
         {
             StoredProcess sales = Repo.Load("Sales"), again = Repo.Load("Sales"), status = Repo.Load("Status");
-            StoredProcess none = null;
+            StoredProcess none = null, alsoNone = null;
             Assert.True(sales == again && sales.Equals(again) && !(sales != again));
             Assert.Equal(sales.GetHashCode(), again.GetHashCode());
             Assert.True(sales != status && sales < status && status > sales);
             Assert.False(sales > status || status < sales);
-            Assert.True(none < sales && !(none < none) && !(none > sales) && sales > none);
+            Assert.True(none < sales && !(none < alsoNone) && !(none > sales) && sales > none);
             Assert.False(sales == none || none != null);
             Assert.Equal(1, sales.CompareTo(null));
             Assert.False(sales.Equals("Sales"));
