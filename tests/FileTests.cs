@@ -16,20 +16,13 @@ namespace Tests
 {
     public class FileTests
     {
-        static string NewFolder()
-        {
-            string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(folder);
-            return folder;
-        }
-
         [Theory]
         [InlineData("WksReport")]
         [InlineData("Sales")]
         public void HandlesFilesOnAServer(string storedProcess)
         {
             StoredProcess sp = Repo.Load(storedProcess);
-            string root = NewFolder();
+            string root = Repo.NewFolder();
             using (Server server = new Server(sp.UserContext, sp.LogicalServer))
             {
                 Assert.Equal(Environment.OSVersion.Platform.ToString(), server.OsName);
@@ -91,7 +84,7 @@ namespace Tests
         [Fact]
         public void WrapsTextStreams()
         {
-            string path = Path.Combine(NewFolder(), "text.txt");
+            string path = Path.Combine(Repo.NewFolder(), "text.txt");
             GARRETRATextWriterStream writer = new GARRETRATextWriterStream(Assign(path, "").OpenTextStream(StreamOpenMode.StreamOpenModeForWriting, 80));
             Assert.True(writer.CanWrite && !writer.CanRead && !writer.CanSeek);
             writer.Separator = "\r\n";
@@ -125,7 +118,7 @@ namespace Tests
         [Fact]
         public void WrapsBinaryStreams()
         {
-            string path = Path.Combine(NewFolder(), "data.bin");
+            string path = Path.Combine(Repo.NewFolder(), "data.bin");
             GARRETRABinaryWriterStream writer = new GARRETRABinaryWriterStream(Assign(path, "encoding=latin1").OpenBinaryStream(StreamOpenMode.StreamOpenModeForWriting));
             Assert.Equal("iso-8859-1", writer.StreamEncoding);
             Assert.Equal(Encoding.Default.WebName, writer.CallerEncoding);

@@ -24,5 +24,15 @@ namespace Tests
         {
             return new StoredProcess(User(), "/Shared/Reports/" + name);
         }
+
+        /// <summary>
+        /// A new empty folder under the temporary folder.
+        /// </summary>
+        internal static string NewFolder()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            return folder;
+        }
     }
 }

@@ -142,19 +142,26 @@ namespace Tests
             }
         }
 
-        [Fact]
-        public void SessionsKeepTheirVariables()
+        /// <summary>
+        /// Runs the session program, which makes a session with that timeout, and returns the session's id.
+        /// </summary>
+        static string StartSession(string timeout)
         {
             StoredProcess first = Repo.Load("Session");
             first.SetPromptValue("COUNTER", "0");
-            first.SetPromptValue("TIMEOUT", "600");
-            string id;
+            first.SetPromptValue("TIMEOUT", timeout);
             using (Execution run = first.Execute())
             {
-                id = run.SessionId;
-                Assert.False(string.IsNullOrEmpty(id));
+                Assert.False(string.IsNullOrEmpty(run.SessionId));
                 Assert.True(run.ExecutionContext.KeepConnectedAfterExecute);
+                return run.SessionId;
             }
+        }
+
+        [Fact]
+        public void SessionsKeepTheirVariables()
+        {
+            string id = StartSession("600");
             StoredProcess again = Repo.Load("Session");
             using (Execution run = again.Execute(id))
                 Assert.Equal("011", Macro(run, "COUNTER"));
@@ -174,12 +181,7 @@ namespace Tests
         [Fact]
         public void SessionsTimeOut()
         {
-            StoredProcess sp = Repo.Load("Session");
-            sp.SetPromptValue("COUNTER", "0");
-            sp.SetPromptValue("TIMEOUT", "1");
-            string id;
-            using (Execution run = sp.Execute())
-                id = run.SessionId;
+            string id = StartSession("1");
             Thread.Sleep(1500);
             NotSupportedException e = Assert.Throws<NotSupportedException>(() => Repo.Load("Session").Execute(id));
             Assert.Equal("This session (" + id + ") has timed out", e.Message);
@@ -199,8 +201,7 @@ namespace Tests
                 Assert.Equal("Region=East Factor=1.5\na,b\n", File.ReadAllText(Macro(run, "_ARCHIVE_FULLPATH")));
             }
 
-            string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N")) + "/";
-            Directory.CreateDirectory(folder);
+            string folder = Repo.NewFolder() + "/";
             StoredProcess named = Repo.Load("Status");
             named.SetPromptValue("_RESULT", "PACKAGE_TO_ARCHIVE");
             named.SetPromptValue("_ARCHIVE_PATH", folder);

@@ -13,17 +13,10 @@ namespace Tests
 {
     public class WorkspaceTests
     {
-        static string NewFolder()
-        {
-            string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N")) + "/";
-            Directory.CreateDirectory(folder);
-            return folder;
-        }
-
         [Fact]
         public void RunsOnAWorkspaceServerWithQuotedPrompts()
         {
-            string folder = NewFolder();
+            string folder = Repo.NewFolder() + "/";
             StoredProcess sp = Repo.Load("WksReport");
             sp.SetPromptValue("NOTE", "50% & more; it's \"x\"\r\nnext");
             sp.SetPromptValue("_RESULT", "PACKAGE_TO_ARCHIVE");
