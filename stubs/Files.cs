@@ -102,7 +102,7 @@ namespace StandIns
             Match encoding = Regex.Match(options ?? "", @"encoding\s*=\s*""?([\w-]+)", RegexOptions.IgnoreCase);
             assignedName = name.Length > 0 ? name : "#LN" + System.Threading.Interlocked.Increment(ref _filerefCount).ToString("00000");
             return Com.Wrap<Fileref>(new FilerefImpl(physicalName,
-                encoding.Success ? Encoding.GetEncoding(encoding.Groups[1].Value) : new UTF8Encoding(false)));
+                encoding.Success ? Com.Call(() => Encoding.GetEncoding(encoding.Groups[1].Value)) : new UTF8Encoding(false)));
         }
     }
 

@@ -60,7 +60,7 @@ namespace StandIns
         private T Open<T>(T service)
         {
             if (_closed)
-                throw new ObjectDisposedException("Workspace " + _uuid);
+                throw new COMException("Workspace " + _uuid + " is closed.");
             return service;
         }
     }
