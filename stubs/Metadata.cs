@@ -117,11 +117,6 @@ namespace GARRETRA.BI.Metadata
             get { return _list[key]; }
         }
 
-        public ReadOnlyCollection<K> Keys
-        {
-            get { return _list.Keys; }
-        }
-
         public ReadOnlyCollection<V> Values
         {
             get { return _list.Values; }
