@@ -93,7 +93,7 @@ namespace Tests
             byte[] text = Encoding.Default.GetBytes("héllo\nworld");
             writer.Write(text, 0, text.Length);
             Assert.Equal(text.Length, writer.Position);
-            Assert.Equal("Buffer is too small for given offset and count", Assert.Throws<NotSupportedException>(() => writer.Write(text, 1, text.Length)).Message);
+            Assert.Equal("Buffer is too small for given offset and count (buffer length 12, offset 1, count 12)", Assert.Throws<NotSupportedException>(() => writer.Write(text, 1, text.Length)).Message);
             Assert.Equal("Read is not supported", Assert.Throws<NotSupportedException>(() => writer.Read(text, 0, 1)).Message);
             writer.Close();
             writer.Close();
@@ -101,7 +101,7 @@ namespace Tests
 
             GARRETRATextReaderStream reader = new GARRETRATextReaderStream(Assign(path, "").OpenTextStream(StreamOpenMode.StreamOpenModeForReading, 80));
             byte[] buffer = new byte[64];
-            Assert.Equal("Buffer is too small for given offset, buffer.Length", Assert.Throws<NotSupportedException>(() => reader.Read(buffer, 64, 1)).Message);
+            Assert.Equal("Buffer is too small for given offset (buffer length 64, offset 64)", Assert.Throws<NotSupportedException>(() => reader.Read(buffer, 64, 1)).Message);
             int n = reader.Read(buffer, 2, 40);
             Assert.Equal("héllo\nworld", Encoding.Default.GetString(buffer, 2, n));
             Assert.Equal(n, reader.Position);

@@ -138,17 +138,17 @@ namespace Tests
         {
             StoredProcess duplicateDefinition = Repo.Load("Sales");
             duplicateDefinition.PromptValues.getPromptGroup().addPromptDefinition(new TextDefinition("REGION"));
-            Assert.Equal("The PromptValues object contains the following duplicate definitions",
+            Assert.StartsWith("The PromptValues object contains the following duplicate definitions: ",
                 Assert.Throws<InvalidOperationException>(() => duplicateDefinition.ExecutionContext).Message);
 
             StoredProcess missing = Repo.Load("Sales");
             missing.SetPromptValue("REGION", "");
-            Assert.Equal("The following required prompt do not have values",
+            Assert.Equal("The following required prompt do not have values: REGION",
                 Assert.Throws<InvalidOperationException>(() => missing.ExecutionContext).Message);
 
             StoredProcess caseOnly = Repo.Load("Sales");
             AddText(caseOnly, "Region", "W");
-            Assert.Equal("The PromptValues object contains the following duplicate macro names",
+            Assert.StartsWith("The PromptValues object contains the following duplicate macro names: ",
                 Assert.Throws<InvalidOperationException>(() => caseOnly.ExecutionContext).Message);
 
             // Names that the locale keeps apart but the invariant culture folds together.
@@ -156,7 +156,7 @@ namespace Tests
             turkish.Locale = new CultureInfo("tr-TR");
             AddText(turkish, "title", "a");
             AddText(turkish, "TITLE", "b");
-            Assert.Equal("The PromptValues object contains the duplicate name",
+            Assert.Equal("The PromptValues object contains the duplicate name: TITLE",
                 Assert.Throws<InvalidOperationException>(() => turkish.ExecutionContext).Message);
         }
 
@@ -192,8 +192,8 @@ namespace Tests
         }
 
         [Theory]
-        [InlineData("Status", "PACKAGE_TO_ARCHIVE", "", "Prompts have _RESULT set to 'PACKAGE_TO_...', but")]
-        [InlineData("Status", "STREAM", "", "Prompts have _RESULT set to 'STREAM...', but")]
+        [InlineData("Status", "PACKAGE_TO_ARCHIVE", "", "Prompts have _RESULT set to 'PACKAGE_TO_...', but the stored process does not return packages")]
+        [InlineData("Status", "STREAM", "", "Prompts have _RESULT set to 'STREAM...', but the stored process does not return streams")]
         [InlineData("WksReport", "STREAM", "", "Workspace servers do not support streams")]
         [InlineData("WksReport", "PACKAGE_TO_ARCHIVE", "TEMPFILE", "Internal Error: Invalid Result type for workspace")]
         [InlineData("Sales", "PACKAGE_TO_REQUESTER", "", "'PACKAGE_TO_REQUESTER' is an invalid _RESULT setting for an STP server")]

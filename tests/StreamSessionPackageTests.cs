@@ -123,15 +123,15 @@ namespace Tests
             sp.CreateStreamWriter("INPUT");
             using (Execution run = sp.BeginExecute())
             {
-                Assert.Equal("NOPEnot defined as a reader stream", Assert.Throws<NotSupportedException>(() => run.SelectStreamReader("NOPE")).Message);
-                Assert.Equal("NOPEnot defined as a writer stream", Assert.Throws<NotSupportedException>(() => run.SelectStreamWriter("NOPE")).Message);
+                Assert.Equal("NOPE not defined as a reader stream", Assert.Throws<NotSupportedException>(() => run.SelectStreamReader("NOPE")).Message);
+                Assert.Equal("NOPE not defined as a writer stream", Assert.Throws<NotSupportedException>(() => run.SelectStreamWriter("NOPE")).Message);
                 GARRETRACacheWriterStream input = run.SelectStreamWriter("INPUT");
                 GARRETRACacheReaderStream output = run.SelectStreamReader("_WEBOUT");
-                Assert.Equal("Buffer is too small for given offset, buffer.Length",
+                Assert.Equal("Buffer is too small for given offset (buffer length 2, offset 2)",
                     Assert.Throws<NotSupportedException>(() => input.Write(new byte[2], 2, 1)).Message);
-                Assert.Equal("Buffer is too small for given offset and count",
+                Assert.Equal("Buffer is too small for given offset and count (buffer length 2, offset 1, count 2)",
                     Assert.Throws<NotSupportedException>(() => output.Read(new byte[2], 1, 2)).Message);
-                Assert.Equal("Rewinding is not supported unless the stream is", Assert.Throws<NotSupportedException>(() => output.Rewind()).Message);
+                Assert.Equal("Rewinding is not supported unless the stream is multipass", Assert.Throws<NotSupportedException>(() => output.Rewind()).Message);
                 Assert.Equal("Read is not supported", Assert.Throws<NotSupportedException>(() => input.Read(new byte[1], 0, 1)).Message);
                 Assert.Equal("Seek is not supported", Assert.Throws<NotSupportedException>(() => output.Seek(0, SeekOrigin.Begin)).Message);
                 input.Close();
@@ -171,7 +171,7 @@ namespace Tests
                 Assert.Equal("0111", Macro(run, "COUNTER"));
             }
             StoredProcess.DeleteSession(id);
-            Assert.Equal("Invalid Session Id", Assert.Throws<NotSupportedException>(() => again.Execute(id)).Message);
+            Assert.Equal("Invalid Session Id: " + id, Assert.Throws<NotSupportedException>(() => again.Execute(id)).Message);
 
             // A run outside a session that sets no timeout makes none.
             using (Execution run = Repo.Load("Status").Execute())
@@ -206,7 +206,7 @@ namespace Tests
             named.SetPromptValue("_RESULT", "PACKAGE_TO_ARCHIVE");
             named.SetPromptValue("_ARCHIVE_PATH", folder);
             named.SetPromptValue("_ARCHIVE_NAME", "sales.pkg");
-            Assert.Equal("Prompts have _RESULT set to 'PACKAGE_TO_...', but", Assert.Throws<NotSupportedException>(() => named.Execute()).Message);
+            Assert.Equal("Prompts have _RESULT set to 'PACKAGE_TO_...', but the stored process does not return packages", Assert.Throws<NotSupportedException>(() => named.Execute()).Message);
 
             StoredProcess streamer = Repo.Load("Streamer");
             streamer.SetPromptValue("_RESULT", "PACKAGE_TO_ARCHIVE");
