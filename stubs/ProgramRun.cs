@@ -105,6 +105,9 @@ namespace StandIns
         {
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(uri);
             request.Method = method;
+            // A connection of its own: under Mono, one that an earlier answer (such as MKCOL's 405)
+            // leaves behind can be closed under the next request's write.
+            request.ConnectionGroupName = Guid.NewGuid().ToString("N");
             string user = Get("_HTTP_USER");
             if (!string.IsNullOrEmpty(user))
             {
@@ -132,6 +135,7 @@ namespace StandIns
                 HttpWebResponse response = e.Response as HttpWebResponse;
                 if (response == null || response.StatusCode != alsoAccepted)
                     throw;
+                response.Close();
             }
         }
     }
