@@ -116,6 +116,20 @@ namespace Tests
         }
 
         [Fact]
+        public void ReadsMultiByteTextWhole()
+        {
+            string path = Path.Combine(Repo.NewFolder(), "accents.txt");
+            string text = new string('\u00e9', 3000);
+            File.WriteAllText(path, text);
+            GARRETRATextReaderStream reader = new GARRETRATextReaderStream(Assign(path, "").OpenTextStream(StreamOpenMode.StreamOpenModeForReading, 80));
+            byte[] buffer = new byte[6];
+            Assert.Equal(4, reader.Read(buffer, 1, 4));
+            Assert.Equal(0, buffer[5]);
+            using (StreamReader rest = new StreamReader(reader, Encoding.Default))
+                Assert.Equal(text, Encoding.Default.GetString(buffer, 1, 4) + rest.ReadToEnd());
+        }
+
+        [Fact]
         public void WrapsBinaryStreams()
         {
             string path = Path.Combine(Repo.NewFolder(), "data.bin");

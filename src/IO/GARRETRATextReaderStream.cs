@@ -16,6 +16,8 @@ namespace GARRETRA.BI.StoredProcessService.IO
 
         private bool _closed = false;
         private bool _eos = false;
+        private byte[] _pending;
+        private int _pendingIndex;
 
         /// <summary>
         /// Constructs an object that encapsulates the GARRETRA TextStream functionality for
@@ -44,22 +46,30 @@ namespace GARRETRA.BI.StoredProcessService.IO
             while ((read < count) && (!_eos))
             {
                 lim = count - read;
-                // The limit asked of the text stream is counted in characters, but read counts
-                // bytes after encoding, so a multibyte character can give more bytes than the
-                // limit.
-                string txt = _txtRdr.Read(lim);
-                // An empty or null string from the text stream is taken as end of stream.
-                if (!string.IsNullOrEmpty(txt))
+                if (_pending == null)
                 {
-                    int idx = offset + read;
+                    // The limit asked of the text stream is counted in characters, but read counts
+                    // bytes after encoding, so a multibyte character can give more bytes than the
+                    // limit; the bytes that do not fit are kept for the next Read.
+                    string txt = _txtRdr.Read(lim);
+                    // An empty or null string from the text stream is taken as end of stream.
+                    if (string.IsNullOrEmpty(txt))
+                    {
+                        _eos = true;
+                        break;
+                    }
                     // Text is turned into bytes with the system default code page, and the text
                     // writer decodes the same way, so both sides agree.
-                    byte[] tmpBuf = System.Text.Encoding.Default.GetBytes(txt.ToCharArray());
-                    for (int j = 0; j < tmpBuf.Length; j++) buffer[idx + j] = tmpBuf[j];
-                    _position += tmpBuf.Length;
-                    read += tmpBuf.Length;
+                    _pending = System.Text.Encoding.Default.GetBytes(txt.ToCharArray());
+                    _pendingIndex = 0;
                 }
-                else _eos = true;
+                int idx = offset + read;
+                int n = Math.Min(lim, _pending.Length - _pendingIndex);
+                for (int j = 0; j < n; j++) buffer[idx + j] = _pending[_pendingIndex + j];
+                _pendingIndex += n;
+                if (_pendingIndex == _pending.Length) _pending = null;
+                _position += n;
+                read += n;
             }
             return read;
         }
