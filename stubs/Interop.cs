@@ -1,7 +1,10 @@
 // Stand-in plumbing, not part of any product: makes the server stand-ins real in-process COM objects,
 // as the servers' own objects are, so the library can release them with Marshal.ReleaseComObject.
 using System;
+using System.Reflection;
 using System.Runtime.InteropServices;
+using System.Runtime.Remoting;
+using System.Runtime.Remoting.Proxies;
 
 namespace StandIns
 {
@@ -53,6 +56,21 @@ namespace StandIns
 
     internal static class Com
     {
+        // At exit Mono finalizes what is left in no set order, so a finalizer that still calls a
+        // wrapper (the library's ExecutionContext releases the server objects when Dispose was never
+        // called) could meet one whose interfaces are already released, and Mono then aborts where
+        // .NET would throw. Both parts are needed: runs nobody holds are finalized while the wrappers
+        // still live, and a wrapper is never finalized by Mono itself (its stack scan can keep a dead
+        // run reachable past the collection), so it is released only when the library releases it.
+        static Com()
+        {
+            AppDomain.CurrentDomain.ProcessExit += delegate
+            {
+                GC.Collect();
+                GC.WaitForPendingFinalizers();
+            };
+        }
+
         /// <summary>
         /// Wraps an implementation as a fresh COM object seen through interface T.
         /// </summary>
@@ -61,7 +79,14 @@ namespace StandIns
             IntPtr p = Marshal.GetComInterfaceForObject(impl, typeof(T));
             try
             {
-                return (T)Marshal.GetTypedObjectForIUnknown(p, typeof(ComObject));
+                T wrapper = (T)Marshal.GetTypedObjectForIUnknown(p, typeof(ComObject));
+                // Under Mono the wrapper is a transparent proxy over the object that holds the interfaces.
+                if (RemotingServices.IsTransparentProxy(wrapper))
+                {
+                    RealProxy proxy = RemotingServices.GetRealProxy(wrapper);
+                    GC.SuppressFinalize(proxy.GetType().GetField("com_object", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(proxy));
+                }
+                return wrapper;
             }
             finally
             {
