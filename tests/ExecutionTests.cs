@@ -82,6 +82,19 @@ namespace Tests
         [Fact]
         public void AbortEndsARunWaitingForItsInput()
         {
+            // Disposing a running run aborts it and waits for its thread (a few times: it is a race).
+            for (int i = 0; i < 5; i++)
+            {
+                StoredProcess streamer = Repo.Load("Streamer");
+                streamer.CreateStreamWriter("INDATA");
+                Execution disposed = streamer.BeginExecute();
+                Status completed = Status.NotStarted;
+                disposed.ExecutionComplete += (s, e) => completed = e.ExecutionStatus;
+                Thread.Sleep(100);
+                disposed.Dispose();
+                Assert.Equal(Status.Error, completed);
+            }
+
             Execution run = Repo.Load("Sales").BeginExecute();
             Thread.Sleep(100);
             run.Abort();

@@ -181,6 +181,7 @@ namespace GARRETRA.BI.StoredProcessService.Exec
                 if (ExecutionStatus == ExecutionStatusOptions.Running)
                 {
                     Abort();
+                    WaitForCompletion();
                 }
 
                 //Dispose of any streams
