@@ -181,9 +181,16 @@ namespace StandIns
             }
         }
 
+        /// <summary>
+        /// Takes effect on the run 100 ms later, as a server notices an abort between its own steps.
+        /// </summary>
         public void Abort()
         {
-            _aborted.Set();
+            ThreadPool.QueueUserWorkItem(delegate
+            {
+                Thread.Sleep(100);
+                _aborted.Set();
+            });
         }
 
         public void Close()

@@ -70,6 +70,7 @@ namespace StandIns
         private readonly string _repositoryFolder;
         private readonly List<string> _log = new List<string>();
         private readonly ManualResetEvent _cancelled = new ManualResetEvent(false);
+        private int _runs;
         private readonly StoredProcessServiceImpl _storedProcessService;
 
         internal LanguageServiceImpl(string repositoryFolder)
@@ -83,9 +84,24 @@ namespace StandIns
             get { return Com.Wrap<StoredProcessService>(_storedProcessService); }
         }
 
+        /// <summary>
+        /// Takes effect 100 ms later, as a server notices a cancel between its own steps, and only on
+        /// the run that was going when it was asked.
+        /// </summary>
         public void Cancel()
         {
-            _cancelled.Set();
+            int run;
+            lock (_cancelled)
+                run = _runs;
+            ThreadPool.QueueUserWorkItem(delegate
+            {
+                Thread.Sleep(100);
+                lock (_cancelled)
+                {
+                    if (run == _runs)
+                        _cancelled.Set();
+                }
+            });
         }
 
         /// <summary>
@@ -101,7 +117,11 @@ namespace StandIns
         /// </summary>
         internal ProgramRun Run(string directory, string file, List<KeyValuePair<string, string>> pairs)
         {
-            _cancelled.Reset();
+            lock (_cancelled)
+            {
+                _runs++;
+                _cancelled.Reset();
+            }
             ProgramRun run = new ProgramRun(new Dictionary<string, string>());
             foreach (KeyValuePair<string, string> p in pairs)
                 run.Set(p.Key, p.Value);
