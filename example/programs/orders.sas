@@ -1,6 +1,0 @@
-Previous region: &LASTREGION
-%let LASTREGION=&REGION;
-%let LIMITUSED=&LIMIT;
-%let _SESSION_TIMEOUT=600;
-Orders of &REGION up to &LIMIT:
-&ORDERS
