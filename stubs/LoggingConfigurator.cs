@@ -5,22 +5,18 @@ using System.Configuration;
 
 namespace LoggingConfigurator
 {
-    public static class LoggingHelper
-    {
-        /// <summary>
-        /// Configures log4net from the application's config file when it has a log4net section;
-        /// otherwise log4net stays unconfigured. Never throws.
-        /// </summary>
-        public static void SetDefaultConfig()
-        {
-            try
-            {
-                if (ConfigurationManager.GetSection("log4net") != null)
-                    log4net.Config.XmlConfigurator.Configure();
-            }
-            catch (Exception)
-            {
-            }
-        }
-    }
+	public static class LoggingHelper
+	{
+		public static void SetDefaultConfig()
+		{
+			try
+			{
+				if (ConfigurationManager.GetSection("log4net") != null)
+					log4net.Config.XmlConfigurator.Configure();
+			}
+			catch (Exception)
+			{
+			}
+		}
+	}
 }

@@ -9,310 +9,286 @@ using GARRETRA.BI.AuthenticationService.ClientUserContext;
 
 namespace GARRETRA.BI.Metadata
 {
-    /// <summary>
-    /// A dictionary that keeps its keys in insertion order.
-    /// </summary>
-    public class KeyedList<K, V>
-    {
-        private readonly List<K> _keys = new List<K>();
-        private readonly Dictionary<K, V> _values;
+	public class KeyedList<K, V>
+	{
+		private readonly List<K> _keys = new List<K>();
+		private readonly Dictionary<K, V> _values;
 
-        public KeyedList()
-        {
-            _values = new Dictionary<K, V>();
-        }
+		public KeyedList()
+		{
+			_values = new Dictionary<K, V>();
+		}
 
-        public KeyedList(IEqualityComparer<K> comparer)
-        {
-            _values = new Dictionary<K, V>(comparer);
-        }
+		public KeyedList(IEqualityComparer<K> comparer)
+		{
+			_values = new Dictionary<K, V>(comparer);
+		}
 
-        public int Count
-        {
-            get { return _keys.Count; }
-        }
+		public int Count
+		{
+			get { return _keys.Count; }
+		}
 
-        public V this[K key]
-        {
-            get { return _values[key]; }
-            set
-            {
-                if (!_values.ContainsKey(key))
-                    _keys.Add(key);
-                _values[key] = value;
-            }
-        }
+		public V this[K key]
+		{
+			get { return _values[key]; }
+			set
+			{
+				if (!_values.ContainsKey(key))
+					_keys.Add(key);
+				_values[key] = value;
+			}
+		}
 
-        public ReadOnlyCollection<K> Keys
-        {
-            get { return _keys.AsReadOnly(); }
-        }
+		public ReadOnlyCollection<K> Keys
+		{
+			get { return _keys.AsReadOnly(); }
+		}
 
-        public ReadOnlyCollection<V> Values
-        {
-            get { return _keys.ConvertAll(k => _values[k]).AsReadOnly(); }
-        }
+		public ReadOnlyCollection<V> Values
+		{
+			get { return _keys.ConvertAll(k => _values[k]).AsReadOnly(); }
+		}
 
-        public ReadOnlyKeyedList<K, V> AsReadOnlyKeyedList
-        {
-            get { return new ReadOnlyKeyedList<K, V>(this); }
-        }
+		public ReadOnlyKeyedList<K, V> AsReadOnlyKeyedList
+		{
+			get { return new ReadOnlyKeyedList<K, V>(this); }
+		}
 
-        public void Add(K key, V value)
-        {
-            _values.Add(key, value);
-            _keys.Add(key);
-        }
+		public void Add(K key, V value)
+		{
+			_values.Add(key, value);
+			_keys.Add(key);
+		}
 
-        public bool ContainsKey(K key)
-        {
-            return _values.ContainsKey(key);
-        }
+		public bool ContainsKey(K key)
+		{
+			return _values.ContainsKey(key);
+		}
 
-        public bool TryGetValue(K key, out V value)
-        {
-            return _values.TryGetValue(key, out value);
-        }
+		public bool TryGetValue(K key, out V value)
+		{
+			return _values.TryGetValue(key, out value);
+		}
 
-        public void Clear()
-        {
-            _values.Clear();
-            _keys.Clear();
-        }
+		public void Clear()
+		{
+			_values.Clear();
+			_keys.Clear();
+		}
 
-        public bool Remove(K key)
-        {
-            if (!_values.Remove(key))
-                return false;
-            _keys.RemoveAll(k => _values.Comparer.Equals(k, key));
-            return true;
-        }
+		public bool Remove(K key)
+		{
+			if (!_values.Remove(key))
+				return false;
+			_keys.RemoveAll(k => _values.Comparer.Equals(k, key));
+			return true;
+		}
 
-        public void RemoveAt(int index)
-        {
-            _values.Remove(_keys[index]);
-            _keys.RemoveAt(index);
-        }
-    }
+		public void RemoveAt(int index)
+		{
+			_values.Remove(_keys[index]);
+			_keys.RemoveAt(index);
+		}
+	}
 
-    /// <summary>
-    /// A read-only view of a KeyedList.
-    /// </summary>
-    public class ReadOnlyKeyedList<K, V>
-    {
-        private readonly KeyedList<K, V> _list;
+	public class ReadOnlyKeyedList<K, V>
+	{
+		private readonly KeyedList<K, V> _list;
 
-        internal ReadOnlyKeyedList(KeyedList<K, V> list)
-        {
-            _list = list;
-        }
+		internal ReadOnlyKeyedList(KeyedList<K, V> list)
+		{
+			_list = list;
+		}
 
-        public int Count
-        {
-            get { return _list.Count; }
-        }
+		public int Count
+		{
+			get { return _list.Count; }
+		}
 
-        public V this[K key]
-        {
-            get { return _list[key]; }
-        }
+		public V this[K key]
+		{
+			get { return _list[key]; }
+		}
 
-        public ReadOnlyCollection<V> Values
-        {
-            get { return _list.Values; }
-        }
-    }
+		public ReadOnlyCollection<V> Values
+		{
+			get { return _list.Values; }
+		}
+	}
 
-    /// <summary>
-    /// The metadata repository as the signed-on user sees it.
-    /// </summary>
-    public sealed class Foundation
-    {
-        private readonly UserContext _userContext;
+	public sealed class Foundation
+	{
+		private readonly UserContext _userContext;
 
-        private Foundation(UserContext userContext)
-        {
-            _userContext = userContext;
-        }
+		private Foundation(UserContext userContext)
+		{
+			_userContext = userContext;
+		}
 
-        public static Foundation GetFoundation(UserContext userContext)
-        {
-            if (userContext == null)
-                throw new ArgumentNullException("userContext");
-            return new Foundation(userContext);
-        }
+		public static Foundation GetFoundation(UserContext userContext)
+		{
+			if (userContext == null)
+				throw new ArgumentNullException("userContext");
+			return new Foundation(userContext);
+		}
 
-        /// <summary>
-        /// The name of the person the user signed on as.
-        /// </summary>
-        public string MetaPerson
-        {
-            get { return _userContext.Person.GetAttribute("Name"); }
-        }
+		public string MetaPerson
+		{
+			get { return _userContext.Person.GetAttribute("Name"); }
+		}
 
-        /// <summary>
-        /// The repository nodes that an XPath query selects. The flags are accepted as the server takes them.
-        /// </summary>
-        public XmlNodeList GetMetadataObjects(string query, int flags)
-        {
-            return _userContext.Repository.SelectNodes(query);
-        }
-    }
+		public XmlNodeList GetMetadataObjects(string query, int flags)
+		{
+			return _userContext.Repository.SelectNodes(query);
+		}
+	}
 }
 
 namespace GARRETRA.BI.Metadata.PrimaryTypes
 {
-    public class SoftwareComponent
-    {
-        private readonly string _classIdentifier;
+	public class SoftwareComponent
+	{
+		private readonly string _classIdentifier;
 
-        public SoftwareComponent(string classIdentifier)
-        {
-            _classIdentifier = classIdentifier;
-        }
+		public SoftwareComponent(string classIdentifier)
+		{
+			_classIdentifier = classIdentifier;
+		}
 
-        public string ClassIdentifier
-        {
-            get { return _classIdentifier; }
-        }
-    }
+		public string ClassIdentifier
+		{
+			get { return _classIdentifier; }
+		}
+	}
 
-    public class LogicalServer : SoftwareComponent
-    {
-        public LogicalServer(string classIdentifier)
-            : base(classIdentifier)
-        {
-        }
-    }
+	public class LogicalServer : SoftwareComponent
+	{
+		public LogicalServer(string classIdentifier)
+			: base(classIdentifier)
+		{
+		}
+	}
 
-    public class Directory
-    {
-        private readonly string _directoryName;
+	public class Directory
+	{
+		private readonly string _directoryName;
 
-        public Directory(string directoryName)
-        {
-            _directoryName = directoryName;
-        }
+		public Directory(string directoryName)
+		{
+			_directoryName = directoryName;
+		}
 
-        public string DirectoryName
-        {
-            get { return _directoryName; }
-        }
-    }
+		public string DirectoryName
+		{
+			get { return _directoryName; }
+		}
+	}
 
-    public class ResponsibleParty
-    {
-        private readonly string _name;
-        private readonly string _role;
+	public class ResponsibleParty
+	{
+		private readonly string _name;
+		private readonly string _role;
 
-        public ResponsibleParty(string name, string role)
-        {
-            _name = name;
-            _role = role;
-        }
+		public ResponsibleParty(string name, string role)
+		{
+			_name = name;
+			_role = role;
+		}
 
-        public string Name
-        {
-            get { return _name; }
-        }
+		public string Name
+		{
+			get { return _name; }
+		}
 
-        public string Role
-        {
-            get { return _role; }
-        }
-    }
+		public string Role
+		{
+			get { return _role; }
+		}
+	}
 }
 
 namespace GARRETRA.BI.Metadata.PublicTypes
 {
-    public class LogicalServer
-    {
-        private readonly string _name;
-        private readonly PrimaryTypes.LogicalServer _underlying;
+	public class LogicalServer
+	{
+		private readonly string _name;
+		private readonly PrimaryTypes.LogicalServer _underlying;
 
-        public LogicalServer(string name, PrimaryTypes.LogicalServer underlyingLogicalServer)
-        {
-            _name = name;
-            _underlying = underlyingLogicalServer;
-        }
+		public LogicalServer(string name, PrimaryTypes.LogicalServer underlyingLogicalServer)
+		{
+			_name = name;
+			_underlying = underlyingLogicalServer;
+		}
 
-        public string Name
-        {
-            get { return _name; }
-        }
+		public string Name
+		{
+			get { return _name; }
+		}
 
-        public PrimaryTypes.LogicalServer UnderlyingLogicalServer
-        {
-            get { return _underlying; }
-        }
-    }
+		public PrimaryTypes.LogicalServer UnderlyingLogicalServer
+		{
+			get { return _underlying; }
+		}
+	}
 
-    public class Folder
-    {
-        private readonly string _fullpath;
+	public class Folder
+	{
+		private readonly string _fullpath;
 
-        public Folder(string fullpath)
-        {
-            _fullpath = fullpath;
-        }
+		public Folder(string fullpath)
+		{
+			_fullpath = fullpath;
+		}
 
-        public string Fullpath
-        {
-            get { return _fullpath; }
-        }
-    }
+		public string Fullpath
+		{
+			get { return _fullpath; }
+		}
+	}
 
-    public class WebDavServer
-    {
-        private readonly Uri _serverUri;
-        private readonly Uri _proxyUri;
-        private readonly IList<string> _domains;
+	public class WebDavServer
+	{
+		private readonly Uri _serverUri;
+		private readonly Uri _proxyUri;
+		private readonly IList<string> _domains;
 
-        internal WebDavServer(Uri serverUri, Uri proxyUri, IList<string> domains)
-        {
-            _serverUri = serverUri;
-            _proxyUri = proxyUri;
-            _domains = domains;
-        }
+		internal WebDavServer(Uri serverUri, Uri proxyUri, IList<string> domains)
+		{
+			_serverUri = serverUri;
+			_proxyUri = proxyUri;
+			_domains = domains;
+		}
 
-        public Uri ServerUri
-        {
-            get { return _serverUri; }
-        }
+		public Uri ServerUri
+		{
+			get { return _serverUri; }
+		}
 
-        /// <summary>
-        /// Null when the server is reached without a proxy.
-        /// </summary>
-        public Uri ProxyUri
-        {
-            get { return _proxyUri; }
-        }
+		public Uri ProxyUri
+		{
+			get { return _proxyUri; }
+		}
 
-        /// <summary>
-        /// The authentication domains of the server, in the order they are to be tried.
-        /// </summary>
-        public IList<string> Domains
-        {
-            get { return _domains; }
-        }
-    }
+		public IList<string> Domains
+		{
+			get { return _domains; }
+		}
+	}
 
-    public static class WebDavServers
-    {
-        /// <summary>
-        /// Every WebDavServer of the repository; its Domain attribute lists domains separated by spaces.
-        /// </summary>
-        public static Collection<WebDavServer> GetWebDavServers(UserContext userContext)
-        {
-            Collection<WebDavServer> servers = new Collection<WebDavServer>();
-            foreach (XmlElement e in userContext.Repository.SelectNodes("/Repository/WebDavServer"))
-            {
-                string proxy = e.GetAttribute("ProxyUri");
-                servers.Add(new WebDavServer(new Uri(e.GetAttribute("Uri")),
-                    proxy.Length == 0 ? null : new Uri(proxy),
-                    e.GetAttribute("Domain").Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)));
-            }
-            return servers;
-        }
-    }
+	public static class WebDavServers
+	{
+		public static Collection<WebDavServer> GetWebDavServers(UserContext userContext)
+		{
+			Collection<WebDavServer> servers = new Collection<WebDavServer>();
+			foreach (XmlElement e in userContext.Repository.SelectNodes("/Repository/WebDavServer"))
+			{
+				string proxy = e.GetAttribute("ProxyUri");
+				servers.Add(new WebDavServer(new Uri(e.GetAttribute("Uri")),
+					proxy.Length == 0 ? null : new Uri(proxy),
+					e.GetAttribute("Domain").Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)));
+			}
+			return servers;
+		}
+	}
 }

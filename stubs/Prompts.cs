@@ -9,350 +9,316 @@ using com.garretra.prompts.groups;
 
 namespace com.garretra.prompts.definitions
 {
-    public interface PromptDefinitionInterface
-    {
-        string getName();
-        bool isRequired();
-        void setRequired(bool required);
-        /// <summary>
-        /// The value as this prompt holds it, given a value and the culture to read text with.
-        /// </summary>
-        object convertValue(object value, CultureInfo culture);
-        /// <summary>
-        /// Throws an ApplicationException naming the prompt when the value is not valid for it.
-        /// </summary>
-        void validateValue(object value, CultureInfo culture);
-        /// <summary>
-        /// The value as macro variable text.
-        /// </summary>
-        string formatValue(object value, CultureInfo culture);
-    }
+	public interface PromptDefinitionInterface
+	{
+		string getName();
+		bool isRequired();
+		void setRequired(bool required);
+		object convertValue(object value, CultureInfo culture);
+		void validateValue(object value, CultureInfo culture);
+		string formatValue(object value, CultureInfo culture);
+	}
 
-    public abstract class PromptDefinition : PromptDefinitionInterface
-    {
-        private readonly string _name;
-        private bool _required;
+	public abstract class PromptDefinition : PromptDefinitionInterface
+	{
+		private readonly string _name;
+		private bool _required;
 
-        protected PromptDefinition(string name)
-        {
-            if (name == null)
-                throw new ArgumentNullException("name");
-            _name = name;
-        }
+		protected PromptDefinition(string name)
+		{
+			if (name == null)
+				throw new ArgumentNullException("name");
+			_name = name;
+		}
 
-        public string getName()
-        {
-            return _name;
-        }
+		public string getName()
+		{
+			return _name;
+		}
 
-        public bool isRequired()
-        {
-            return _required;
-        }
+		public bool isRequired()
+		{
+			return _required;
+		}
 
-        public void setRequired(bool required)
-        {
-            _required = required;
-        }
+		public void setRequired(bool required)
+		{
+			_required = required;
+		}
 
-        public virtual object convertValue(object value, CultureInfo culture)
-        {
-            return value;
-        }
+		public virtual object convertValue(object value, CultureInfo culture)
+		{
+			return value;
+		}
 
-        public virtual void validateValue(object value, CultureInfo culture)
-        {
-        }
+		public virtual void validateValue(object value, CultureInfo culture)
+		{
+		}
 
-        public virtual string formatValue(object value, CultureInfo culture)
-        {
-            return Convert.ToString(value, culture);
-        }
+		public virtual string formatValue(object value, CultureInfo culture)
+		{
+			return Convert.ToString(value, culture);
+		}
 
-        public override string ToString()
-        {
-            return _name;
-        }
-    }
+		public override string ToString()
+		{
+			return _name;
+		}
+	}
 
-    public class TextDefinition : PromptDefinition
-    {
-        public TextDefinition(string name)
-            : base(name)
-        {
-        }
+	public class TextDefinition : PromptDefinition
+	{
+		public TextDefinition(string name)
+			: base(name)
+		{
+		}
 
-        public override object convertValue(object value, CultureInfo culture)
-        {
-            return value == null ? null : Convert.ToString(value, culture);
-        }
-    }
+		public override object convertValue(object value, CultureInfo culture)
+		{
+			return value == null ? null : Convert.ToString(value, culture);
+		}
+	}
 
-    public class DoubleDefinition : PromptDefinition
-    {
-        public DoubleDefinition(string name)
-            : base(name)
-        {
-        }
+	public class DoubleDefinition : PromptDefinition
+	{
+		public DoubleDefinition(string name)
+			: base(name)
+		{
+		}
 
-        /// <summary>
-        /// Text that reads as a number in the culture becomes that number; other text is kept as given.
-        /// </summary>
-        public override object convertValue(object value, CultureInfo culture)
-        {
-            string text = value as string;
-            double d;
-            if (text != null && double.TryParse(text, NumberStyles.Float | NumberStyles.AllowThousands, culture, out d))
-                return d;
-            return value;
-        }
+		public override object convertValue(object value, CultureInfo culture)
+		{
+			string text = value as string;
+			double d;
+			if (text != null && double.TryParse(text, NumberStyles.Float | NumberStyles.AllowThousands, culture, out d))
+				return d;
+			return value;
+		}
 
-        public override void validateValue(object value, CultureInfo culture)
-        {
-            if (value is double || convertValue(Convert.ToString(value, culture), culture) is double)
-                return;
-            throw new ApplicationException("The value '" + value + "' of prompt '" + getName() + "' is not a number.");
-        }
+		public override void validateValue(object value, CultureInfo culture)
+		{
+			if (value is double || convertValue(Convert.ToString(value, culture), culture) is double)
+				return;
+			throw new ApplicationException("The value '" + value + "' of prompt '" + getName() + "' is not a number.");
+		}
 
-        public override string formatValue(object value, CultureInfo culture)
-        {
-            return value is double ? ((double)value).ToString(culture) : base.formatValue(value, culture);
-        }
-    }
+		public override string formatValue(object value, CultureInfo culture)
+		{
+			return value is double ? ((double)value).ToString(culture) : base.formatValue(value, culture);
+		}
+	}
 }
 
 namespace com.garretra.prompts.groups
 {
-    public interface PromptGroupInterface
-    {
-        void addPromptDefinition(PromptDefinitionInterface definition);
-        IList<PromptDefinitionInterface> getPromptDefinitions();
-    }
+	public interface PromptGroupInterface
+	{
+		void addPromptDefinition(PromptDefinitionInterface definition);
+		IList<PromptDefinitionInterface> getPromptDefinitions();
+	}
 
-    public class BasicPromptGroup : PromptGroupInterface
-    {
-        private readonly List<PromptDefinitionInterface> _definitions = new List<PromptDefinitionInterface>();
+	public class BasicPromptGroup : PromptGroupInterface
+	{
+		private readonly List<PromptDefinitionInterface> _definitions = new List<PromptDefinitionInterface>();
 
-        public void addPromptDefinition(PromptDefinitionInterface definition)
-        {
-            _definitions.Add(definition);
-        }
+		public void addPromptDefinition(PromptDefinitionInterface definition)
+		{
+			_definitions.Add(definition);
+		}
 
-        public IList<PromptDefinitionInterface> getPromptDefinitions()
-        {
-            return _definitions.AsReadOnly();
-        }
-    }
+		public IList<PromptDefinitionInterface> getPromptDefinitions()
+		{
+			return _definitions.AsReadOnly();
+		}
+	}
 }
 
 namespace com.garretra.prompts
 {
-    public interface PromptValuesInterface
-    {
-        PromptGroupInterface getPromptGroup();
-        object getPromptValue(PromptDefinitionInterface definition);
-        void setPromptValue(PromptDefinitionInterface definition, object value);
-        void setPromptValue(PromptDefinitionInterface definition, object value, CultureInfo culture);
-    }
+	public interface PromptValuesInterface
+	{
+		PromptGroupInterface getPromptGroup();
+		object getPromptValue(PromptDefinitionInterface definition);
+		void setPromptValue(PromptDefinitionInterface definition, object value);
+		void setPromptValue(PromptDefinitionInterface definition, object value, CultureInfo culture);
+	}
 
-    public class BasicPromptValues : PromptValuesInterface
-    {
-        private readonly PromptGroupInterface _group;
-        private readonly Dictionary<PromptDefinitionInterface, object> _values = new Dictionary<PromptDefinitionInterface, object>();
+	public class BasicPromptValues : PromptValuesInterface
+	{
+		private readonly PromptGroupInterface _group;
+		private readonly Dictionary<PromptDefinitionInterface, object> _values = new Dictionary<PromptDefinitionInterface, object>();
 
-        public BasicPromptValues(PromptGroupInterface group)
-        {
-            _group = group;
-        }
+		public BasicPromptValues(PromptGroupInterface group)
+		{
+			_group = group;
+		}
 
-        public PromptGroupInterface getPromptGroup()
-        {
-            return _group;
-        }
+		public PromptGroupInterface getPromptGroup()
+		{
+			return _group;
+		}
 
-        public object getPromptValue(PromptDefinitionInterface definition)
-        {
-            object value;
-            return _values.TryGetValue(definition, out value) ? value : null;
-        }
+		public object getPromptValue(PromptDefinitionInterface definition)
+		{
+			object value;
+			return _values.TryGetValue(definition, out value) ? value : null;
+		}
 
-        public void setPromptValue(PromptDefinitionInterface definition, object value)
-        {
-            _values[definition] = value;
-        }
+		public void setPromptValue(PromptDefinitionInterface definition, object value)
+		{
+			_values[definition] = value;
+		}
 
-        public void setPromptValue(PromptDefinitionInterface definition, object value, CultureInfo culture)
-        {
-            _values[definition] = definition.convertValue(value, culture);
-        }
-    }
+		public void setPromptValue(PromptDefinitionInterface definition, object value, CultureInfo culture)
+		{
+			_values[definition] = definition.convertValue(value, culture);
+		}
+	}
 
-    /// <summary>
-    /// Supplies the data of dynamic prompts; handed in by the caller.
-    /// </summary>
-    public interface DataProviderInterface
-    {
-    }
+	public interface DataProviderInterface
+	{
+	}
 
-    public class DynamicPromptValueContext
-    {
-        private readonly PromptValuesInterface _values;
-        private readonly PromptGroupInterface _group;
-        private readonly object _state;
-        private readonly DataProviderInterface _dataProvider;
+	public class DynamicPromptValueContext
+	{
+		private readonly PromptValuesInterface _values;
+		private readonly PromptGroupInterface _group;
+		private readonly object _state;
+		private readonly DataProviderInterface _dataProvider;
 
-        public DynamicPromptValueContext(PromptValuesInterface values, PromptGroupInterface group, object state, DataProviderInterface dataProvider)
-        {
-            _values = values;
-            _group = group;
-            _state = state;
-            _dataProvider = dataProvider;
-        }
+		public DynamicPromptValueContext(PromptValuesInterface values, PromptGroupInterface group, object state, DataProviderInterface dataProvider)
+		{
+			_values = values;
+			_group = group;
+			_state = state;
+			_dataProvider = dataProvider;
+		}
 
-        public PromptValuesInterface Values
-        {
-            get { return _values; }
-        }
+		public PromptValuesInterface Values
+		{
+			get { return _values; }
+		}
 
-        public PromptGroupInterface Group
-        {
-            get { return _group; }
-        }
+		public PromptGroupInterface Group
+		{
+			get { return _group; }
+		}
 
-        public object State
-        {
-            get { return _state; }
-        }
+		public object State
+		{
+			get { return _state; }
+		}
 
-        public DataProviderInterface DataProvider
-        {
-            get { return _dataProvider; }
-        }
-    }
+		public DataProviderInterface DataProvider
+		{
+			get { return _dataProvider; }
+		}
+	}
 
-    public class DynamicPromptValueValidator
-    {
-        private readonly DynamicPromptValueContext _context;
-        private readonly CultureInfo _culture;
+	public class DynamicPromptValueValidator
+	{
+		private readonly DynamicPromptValueContext _context;
+		private readonly CultureInfo _culture;
 
-        public DynamicPromptValueValidator(DynamicPromptValueContext context, CultureInfo culture)
-        {
-            _context = context;
-            _culture = culture;
-        }
+		public DynamicPromptValueValidator(DynamicPromptValueContext context, CultureInfo culture)
+		{
+			_context = context;
+			_culture = culture;
+		}
 
-        /// <summary>
-        /// Checks every value of the context's group; throws naming the first prompt whose value is not valid.
-        /// </summary>
-        public void validate(PromptValuesInterface values)
-        {
-            foreach (PromptDefinitionInterface d in _context.Group.getPromptDefinitions())
-            {
-                object value = values.getPromptValue(d);
-                if (value != null)
-                    d.validateValue(value, _culture);
-            }
-        }
-    }
+		public void validate(PromptValuesInterface values)
+		{
+			foreach (PromptDefinitionInterface d in _context.Group.getPromptDefinitions())
+			{
+				object value = values.getPromptValue(d);
+				if (value != null)
+					d.validateValue(value, _culture);
+			}
+		}
+	}
 
-    public static class PromptUtil
-    {
-        /// <summary>
-        /// The definition of that name, or null. With trimName the name is trimmed first; with
-        /// firstMatch the first of several matches is returned, else the last.
-        /// </summary>
-        public static PromptDefinitionInterface findPromptDefinitionByName(PromptValuesInterface values, string name, bool ignoreCase, bool trimName, bool firstMatch)
-        {
-            if (name == null)
-                return null;
-            if (trimName)
-                name = name.Trim();
-            PromptDefinitionInterface found = null;
-            foreach (PromptDefinitionInterface d in values.getPromptGroup().getPromptDefinitions())
-            {
-                if (string.Equals(d.getName(), name, ignoreCase ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal))
-                {
-                    found = d;
-                    if (firstMatch)
-                        break;
-                }
-            }
-            return found;
-        }
+	public static class PromptUtil
+	{
+		public static PromptDefinitionInterface findPromptDefinitionByName(PromptValuesInterface values, string name, bool ignoreCase, bool trimName, bool firstMatch)
+		{
+			if (name == null)
+				return null;
+			if (trimName)
+				name = name.Trim();
+			PromptDefinitionInterface found = null;
+			foreach (PromptDefinitionInterface d in values.getPromptGroup().getPromptDefinitions())
+			{
+				if (string.Equals(d.getName(), name, ignoreCase ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal))
+				{
+					found = d;
+					if (firstMatch)
+						break;
+				}
+			}
+			return found;
+		}
 
-        public static void validatePromptValues(PromptValuesInterface values, DynamicPromptValueValidator validator)
-        {
-            validator.validate(values);
-        }
+		public static void validatePromptValues(PromptValuesInterface values, DynamicPromptValueValidator validator)
+		{
+			validator.validate(values);
+		}
 
-        /// <summary>
-        /// Names defined more than once, with how often.
-        /// </summary>
-        public static IDictionary getDuplicateDefintionsByName(PromptGroupInterface group)
-        {
-            List<string> names = new List<string>();
-            foreach (PromptDefinitionInterface d in group.getPromptDefinitions())
-                names.Add(d.getName());
-            return Duplicates(names);
-        }
+		public static IDictionary getDuplicateDefintionsByName(PromptGroupInterface group)
+		{
+			List<string> names = new List<string>();
+			foreach (PromptDefinitionInterface d in group.getPromptDefinitions())
+				names.Add(d.getName());
+			return Duplicates(names);
+		}
 
-        /// <summary>
-        /// The names of required prompts that have no value (null or empty text).
-        /// </summary>
-        public static IList getRequiredPromptsWithoutValues(PromptValuesInterface values)
-        {
-            ArrayList missing = new ArrayList();
-            foreach (PromptDefinitionInterface d in values.getPromptGroup().getPromptDefinitions())
-            {
-                object value = values.getPromptValue(d);
-                if (d.isRequired() && (value == null || (value is string && ((string)value).Length == 0)))
-                    missing.Add(d.getName());
-            }
-            return missing;
-        }
+		public static IList getRequiredPromptsWithoutValues(PromptValuesInterface values)
+		{
+			ArrayList missing = new ArrayList();
+			foreach (PromptDefinitionInterface d in values.getPromptGroup().getPromptDefinitions())
+			{
+				object value = values.getPromptValue(d);
+				if (d.isRequired() && (value == null || (value is string && ((string)value).Length == 0)))
+					missing.Add(d.getName());
+			}
+			return missing;
+		}
 
-        /// <summary>
-        /// Macro names (the names of prompts with values, upper-cased in the culture) that occur more than once.
-        /// </summary>
-        public static IDictionary getDuplicateMacrosByName(PromptValuesInterface values, CultureInfo culture)
-        {
-            List<string> names = new List<string>();
-            foreach (PromptDefinitionInterface d in values.getPromptGroup().getPromptDefinitions())
-            {
-                if (values.getPromptValue(d) != null)
-                    names.Add(culture.TextInfo.ToUpper(d.getName()));
-            }
-            return Duplicates(names);
-        }
+		public static IDictionary getDuplicateMacrosByName(PromptValuesInterface values, CultureInfo culture)
+		{
+			List<string> names = new List<string>();
+			foreach (PromptDefinitionInterface d in values.getPromptGroup().getPromptDefinitions())
+			{
+				if (values.getPromptValue(d) != null)
+					names.Add(culture.TextInfo.ToUpper(d.getName()));
+			}
+			return Duplicates(names);
+		}
 
-        /// <summary>
-        /// Macro name to text for every prompt with a value, added to macros when it is given.
-        /// </summary>
-        public static IDictionary getMacroVariableValues(PromptValuesInterface values, IDictionary macros, CultureInfo culture)
-        {
-            if (macros == null)
-                macros = new Hashtable();
-            foreach (PromptDefinitionInterface d in values.getPromptGroup().getPromptDefinitions())
-            {
-                object value = values.getPromptValue(d);
-                if (value != null)
-                    macros[d.getName()] = d.formatValue(value, culture);
-            }
-            return macros;
-        }
+		public static IDictionary getMacroVariableValues(PromptValuesInterface values, IDictionary macros, CultureInfo culture)
+		{
+			if (macros == null)
+				macros = new Hashtable();
+			foreach (PromptDefinitionInterface d in values.getPromptGroup().getPromptDefinitions())
+			{
+				object value = values.getPromptValue(d);
+				if (value != null)
+					macros[d.getName()] = d.formatValue(value, culture);
+			}
+			return macros;
+		}
 
-        private static IDictionary Duplicates(List<string> names)
-        {
-            Hashtable counts = new Hashtable();
-            foreach (string n in names)
-                counts[n] = counts.ContainsKey(n) ? (int)counts[n] + 1 : 1;
-            Hashtable duplicates = new Hashtable();
-            foreach (DictionaryEntry e in counts)
-            {
-                if ((int)e.Value > 1)
-                    duplicates.Add(e.Key, e.Value);
-            }
-            return duplicates;
-        }
-    }
+		private static IDictionary Duplicates(List<string> names)
+		{
+			Hashtable counts = new Hashtable();
+			foreach (string n in names)
+				counts[n] = counts.ContainsKey(n) ? (int)counts[n] + 1 : 1;
+			Hashtable duplicates = new Hashtable();
+			foreach (DictionaryEntry e in counts)
+			{
+				if ((int)e.Value > 1)
+					duplicates.Add(e.Key, e.Value);
+			}
+			return duplicates;
+		}
+	}
 }

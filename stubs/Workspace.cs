@@ -10,280 +10,250 @@ using GARRETRA;
 
 namespace StandIns
 {
-    internal sealed class WorkspaceImpl : Workspace, Workspace_1_2
-    {
-        private readonly string _repositoryFolder;
-        private readonly string _uuid = Guid.NewGuid().ToString().ToUpperInvariant();
-        private readonly LanguageServiceImpl _languageService;
-        private bool _closed;
+	internal sealed class WorkspaceImpl : Workspace, Workspace_1_2
+	{
+		private readonly string _repositoryFolder;
+		private readonly string _uuid = Guid.NewGuid().ToString().ToUpperInvariant();
+		private readonly LanguageServiceImpl _languageService;
+		private bool _closed;
 
-        internal WorkspaceImpl(string repositoryFolder)
-        {
-            _repositoryFolder = repositoryFolder;
-            _languageService = new LanguageServiceImpl(repositoryFolder);
-        }
+		internal WorkspaceImpl(string repositoryFolder)
+		{
+			_repositoryFolder = repositoryFolder;
+			_languageService = new LanguageServiceImpl(repositoryFolder);
+		}
 
-        public LanguageService LanguageService
-        {
-            get { return Com.Wrap<LanguageService>(Open(_languageService)); }
-        }
+		public LanguageService LanguageService
+		{
+			get { return Com.Wrap<LanguageService>(Open(_languageService)); }
+		}
 
-        public Utilities Utilities
-        {
-            get { return Com.Wrap<Utilities>(Open(new UtilitiesImpl())); }
-        }
+		public Utilities Utilities
+		{
+			get { return Com.Wrap<Utilities>(Open(new UtilitiesImpl())); }
+		}
 
-        public FileService FileService
-        {
-            get { return Com.Wrap<FileService>(Open(new FileServiceImpl())); }
-        }
+		public FileService FileService
+		{
+			get { return Com.Wrap<FileService>(Open(new FileServiceImpl())); }
+		}
 
-        public string UniqueIdentifier
-        {
-            get { return _uuid; }
-        }
+		public string UniqueIdentifier
+		{
+			get { return _uuid; }
+		}
 
-        public object GetNewWorkspace()
-        {
-            return Com.Wrap<Workspace>(Open(new WorkspaceImpl(_repositoryFolder)));
-        }
+		public object GetNewWorkspace()
+		{
+			return Com.Wrap<Workspace>(Open(new WorkspaceImpl(_repositoryFolder)));
+		}
 
-        /// <summary>
-        /// Ends the workspace: a run in it is cancelled and its services are no longer handed out.
-        /// </summary>
-        public void Close()
-        {
-            _closed = true;
-            _languageService.Cancel();
-        }
+		public void Close()
+		{
+			_closed = true;
+			_languageService.Cancel();
+		}
 
-        private T Open<T>(T service)
-        {
-            if (_closed)
-                throw new COMException("Workspace " + _uuid + " is closed.");
-            return service;
-        }
-    }
+		private T Open<T>(T service)
+		{
+			if (_closed)
+				throw new COMException("Workspace " + _uuid + " is closed.");
+			return service;
+		}
+	}
 
-    internal sealed class LanguageServiceImpl : LanguageService
-    {
-        private readonly string _repositoryFolder;
-        private readonly List<string> _log = new List<string>();
-        private readonly ManualResetEvent _cancelled = new ManualResetEvent(false);
-        private int _runs;
-        private readonly StoredProcessServiceImpl _storedProcessService;
+	internal sealed class LanguageServiceImpl : LanguageService
+	{
+		private readonly string _repositoryFolder;
+		private readonly List<string> _log = new List<string>();
+		private readonly ManualResetEvent _cancelled = new ManualResetEvent(false);
+		private int _runs;
+		private readonly StoredProcessServiceImpl _storedProcessService;
 
-        internal LanguageServiceImpl(string repositoryFolder)
-        {
-            _repositoryFolder = repositoryFolder;
-            _storedProcessService = new StoredProcessServiceImpl(this);
-        }
+		internal LanguageServiceImpl(string repositoryFolder)
+		{
+			_repositoryFolder = repositoryFolder;
+			_storedProcessService = new StoredProcessServiceImpl(this);
+		}
 
-        public StoredProcessService StoredProcessService
-        {
-            get { return Com.Wrap<StoredProcessService>(_storedProcessService); }
-        }
+		public StoredProcessService StoredProcessService
+		{
+			get { return Com.Wrap<StoredProcessService>(_storedProcessService); }
+		}
 
-        /// <summary>
-        /// Takes effect 100 ms later, as a server notices a cancel between its own steps, and only on
-        /// the run that was going when it was asked.
-        /// </summary>
-        public void Cancel()
-        {
-            int run;
-            lock (_cancelled)
-                run = _runs;
-            ThreadPool.QueueUserWorkItem(delegate
-            {
-                Thread.Sleep(100);
-                lock (_cancelled)
-                {
-                    if (run == _runs)
-                        _cancelled.Set();
-                }
-            });
-        }
+		// Takes effect 100 ms later, and only on the run that was going when it was asked.
+		public void Cancel()
+		{
+			int run;
+			lock (_cancelled)
+				run = _runs;
+			ThreadPool.QueueUserWorkItem(delegate
+			{
+				Thread.Sleep(100);
+				lock (_cancelled)
+				{
+					if (run == _runs)
+						_cancelled.Set();
+				}
+			});
+		}
 
-        /// <summary>
-        /// Returns the oldest log lines, at most numLinesRequested, and removes them from the log.
-        /// </summary>
-        public void FlushLogLines(int numLinesRequested, out Array carriageControls, out Array lineTypes, out Array lines)
-        {
-            LogLines.Take(_log, numLinesRequested, true, out carriageControls, out lineTypes, out lines);
-        }
+		public void FlushLogLines(int numLinesRequested, out Array carriageControls, out Array lineTypes, out Array lines)
+		{
+			LogLines.Take(_log, numLinesRequested, true, out carriageControls, out lineTypes, out lines);
+		}
 
-        /// <summary>
-        /// Runs directory/file with the name/value pairs; its lines are added to the log.
-        /// </summary>
-        internal ProgramRun Run(string directory, string file, List<KeyValuePair<string, string>> pairs)
-        {
-            lock (_cancelled)
-            {
-                _runs++;
-                _cancelled.Reset();
-            }
-            ProgramRun run = new ProgramRun(new Dictionary<string, string>());
-            foreach (KeyValuePair<string, string> p in pairs)
-                run.Set(p.Key, p.Value);
-            try
-            {
-                run.Run(ProgramRun.Locate(_repositoryFolder, directory, file), _cancelled);
-            }
-            finally
-            {
-                lock (_log)
-                    _log.AddRange(run.Log);
-            }
-            return run;
-        }
-    }
+		internal ProgramRun Run(string directory, string file, List<KeyValuePair<string, string>> pairs)
+		{
+			lock (_cancelled)
+			{
+				_runs++;
+				_cancelled.Reset();
+			}
+			ProgramRun run = new ProgramRun(new Dictionary<string, string>());
+			foreach (KeyValuePair<string, string> p in pairs)
+				run.Set(p.Key, p.Value);
+			try
+			{
+				run.Run(ProgramRun.Locate(_repositoryFolder, directory, file), _cancelled);
+			}
+			finally
+			{
+				lock (_log)
+					_log.AddRange(run.Log);
+			}
+			return run;
+		}
+	}
 
-    internal sealed class StoredProcessServiceImpl : StoredProcessService, StoredProcessService_1_1
-    {
-        private readonly LanguageServiceImpl _languageService;
-        private string _directory = "";
-        private string _archivePath;
+	internal sealed class StoredProcessServiceImpl : StoredProcessService, StoredProcessService_1_1
+	{
+		private readonly LanguageServiceImpl _languageService;
+		private string _directory = "";
+		private string _archivePath;
 
-        internal StoredProcessServiceImpl(LanguageServiceImpl languageService)
-        {
-            _languageService = languageService;
-        }
+		internal StoredProcessServiceImpl(LanguageServiceImpl languageService)
+		{
+			_languageService = languageService;
+		}
 
-        /// <summary>
-        /// Where programs are found, as "file:" and a directory.
-        /// </summary>
-        public string Repository
-        {
-            set
-            {
-                if (value == null || !value.StartsWith("file:"))
-                    throw new COMException("Repository must be file:<directory>.");
-                _directory = value.Substring("file:".Length);
-            }
-        }
+		public string Repository
+		{
+			set
+			{
+				if (value == null || !value.StartsWith("file:"))
+					throw new COMException("Repository must be file:<directory>.");
+				_directory = value.Substring("file:".Length);
+			}
+		}
 
-        /// <summary>
-        /// When set, each run writes its output as the package file of that path.
-        /// </summary>
-        public string ResultPackageArchivePath
-        {
-            set { _archivePath = value; }
-        }
+		public string ResultPackageArchivePath
+		{
+			set { _archivePath = value; }
+		}
 
-        public void Execute(string name, string parameters)
-        {
-            Run(name, ParsePairs(parameters));
-        }
+		public void Execute(string name, string parameters)
+		{
+			Run(name, ParsePairs(parameters));
+		}
 
-        public void ExecuteWithResults(string name, string parameters, out ResultPackage resultPackage)
-        {
-            resultPackage = Com.Wrap<ResultPackage>(new ResultPackageImpl(Run(name, ParsePairs(parameters)).Output));
-        }
+		public void ExecuteWithResults(string name, string parameters, out ResultPackage resultPackage)
+		{
+			resultPackage = Com.Wrap<ResultPackage>(new ResultPackageImpl(Run(name, ParsePairs(parameters)).Output));
+		}
 
-        public void ExecuteNameValue(string name, ref Array parameters)
-        {
-            Run(name, Pairs(parameters));
-        }
+		public void ExecuteNameValue(string name, ref Array parameters)
+		{
+			Run(name, Pairs(parameters));
+		}
 
-        public void ExecuteNameValueWithResults(string name, ref Array parameters, out ResultPackage resultPackage)
-        {
-            resultPackage = Com.Wrap<ResultPackage>(new ResultPackageImpl(Run(name, Pairs(parameters)).Output));
-        }
+		public void ExecuteNameValueWithResults(string name, ref Array parameters, out ResultPackage resultPackage)
+		{
+			resultPackage = Com.Wrap<ResultPackage>(new ResultPackageImpl(Run(name, Pairs(parameters)).Output));
+		}
 
-        private ProgramRun Run(string name, List<KeyValuePair<string, string>> pairs)
-        {
-            ProgramRun run = Com.Call(() => _languageService.Run(_directory, name, pairs));
-            if (!string.IsNullOrEmpty(_archivePath))
-                File.WriteAllText(_archivePath, run.Output);
-            return run;
-        }
+		private ProgramRun Run(string name, List<KeyValuePair<string, string>> pairs)
+		{
+			ProgramRun run = Com.Call(() => _languageService.Run(_directory, name, pairs));
+			if (!string.IsNullOrEmpty(_archivePath))
+				File.WriteAllText(_archivePath, run.Output);
+			return run;
+		}
 
-        /// <summary>
-        /// The rows of a [n, 2] array of names and values.
-        /// </summary>
-        private static List<KeyValuePair<string, string>> Pairs(Array parameters)
-        {
-            List<KeyValuePair<string, string>> pairs = new List<KeyValuePair<string, string>>();
-            for (int i = 0; i < parameters.GetLength(0); i++)
-                pairs.Add(new KeyValuePair<string, string>((string)parameters.GetValue(i, 0), (string)parameters.GetValue(i, 1)));
-            return pairs;
-        }
+		private static List<KeyValuePair<string, string>> Pairs(Array parameters)
+		{
+			List<KeyValuePair<string, string>> pairs = new List<KeyValuePair<string, string>>();
+			for (int i = 0; i < parameters.GetLength(0); i++)
+				pairs.Add(new KeyValuePair<string, string>((string)parameters.GetValue(i, 0), (string)parameters.GetValue(i, 1)));
+			return pairs;
+		}
 
-        /// <summary>
-        /// NAME=VALUE pairs separated by blanks.
-        /// </summary>
-        private static List<KeyValuePair<string, string>> ParsePairs(string parameters)
-        {
-            List<KeyValuePair<string, string>> pairs = new List<KeyValuePair<string, string>>();
-            foreach (string pair in (parameters ?? "").Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries))
-            {
-                int eq = pair.IndexOf('=');
-                if (eq > 0)
-                    pairs.Add(new KeyValuePair<string, string>(pair.Substring(0, eq), pair.Substring(eq + 1)));
-            }
-            return pairs;
-        }
-    }
+		private static List<KeyValuePair<string, string>> ParsePairs(string parameters)
+		{
+			List<KeyValuePair<string, string>> pairs = new List<KeyValuePair<string, string>>();
+			foreach (string pair in (parameters ?? "").Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries))
+			{
+				int eq = pair.IndexOf('=');
+				if (eq > 0)
+					pairs.Add(new KeyValuePair<string, string>(pair.Substring(0, eq), pair.Substring(eq + 1)));
+			}
+			return pairs;
+		}
+	}
 
-    internal sealed class UtilitiesImpl : Utilities
-    {
-        public ResultPackageService ResultPackageService
-        {
-            get { return Com.Wrap<ResultPackageService>(new ResultPackageServiceImpl()); }
-        }
+	internal sealed class UtilitiesImpl : Utilities
+	{
+		public ResultPackageService ResultPackageService
+		{
+			get { return Com.Wrap<ResultPackageService>(new ResultPackageServiceImpl()); }
+		}
 
-        public HostSystem HostSystem
-        {
-            get { return Com.Wrap<HostSystem>(new HostSystemImpl()); }
-        }
-    }
+		public HostSystem HostSystem
+		{
+			get { return Com.Wrap<HostSystem>(new HostSystemImpl()); }
+		}
+	}
 
-    internal sealed class HostSystemImpl : HostSystem
-    {
-        /// <summary>
-        /// This machine: host name, version, OS name, processor count, OS version; citation names each.
-        /// </summary>
-        public void GetInfo(out Array info, out Array citation)
-        {
-            info = new string[]
-            {
-                Environment.MachineName,
-                Environment.Version.ToString(),
-                Environment.OSVersion.Platform.ToString(),
-                Environment.ProcessorCount.ToString(),
-                Environment.OSVersion.VersionString
-            };
-            citation = new string[] { "HostName", "Version", "OSName", "Processors", "OSVersion" };
-        }
-    }
+	internal sealed class HostSystemImpl : HostSystem
+	{
+		public void GetInfo(out Array info, out Array citation)
+		{
+			info = new string[]
+			{
+				Environment.MachineName,
+				Environment.Version.ToString(),
+				Environment.OSVersion.Platform.ToString(),
+				Environment.ProcessorCount.ToString(),
+				Environment.OSVersion.VersionString
+			};
+			citation = new string[] { "HostName", "Version", "OSName", "Processors", "OSVersion" };
+		}
+	}
 
-    internal sealed class ResultPackageServiceImpl : ResultPackageService
-    {
-        /// <summary>
-        /// Opens the archive package file at path.
-        /// </summary>
-        public ResultPackage BrowseResultPackage(string type, string path, ref Array keywords)
-        {
-            if (type != "ARCHIVE")
-                throw new COMException("Only ARCHIVE packages can be browsed.");
-            return Com.Wrap<ResultPackage>(new ResultPackageImpl(Com.Call(() => File.ReadAllText(path))));
-        }
-    }
+	internal sealed class ResultPackageServiceImpl : ResultPackageService
+	{
+		public ResultPackage BrowseResultPackage(string type, string path, ref Array keywords)
+		{
+			if (type != "ARCHIVE")
+				throw new COMException("Only ARCHIVE packages can be browsed.");
+			return Com.Wrap<ResultPackage>(new ResultPackageImpl(Com.Call(() => File.ReadAllText(path))));
+		}
+	}
 
-    internal sealed class ResultPackageImpl : ResultPackage
-    {
-        private string _content;
+	internal sealed class ResultPackageImpl : ResultPackage
+	{
+		private string _content;
 
-        internal ResultPackageImpl(string content)
-        {
-            _content = content;
-        }
+		internal ResultPackageImpl(string content)
+		{
+			_content = content;
+		}
 
-        public void Close()
-        {
-            if (_content == null)
-                throw new InvalidOperationException("The package is closed.");
-            _content = null;
-        }
-    }
+		public void Close()
+		{
+			if (_content == null)
+				throw new InvalidOperationException("The package is closed.");
+			_content = null;
+		}
+	}
 }
