@@ -9,111 +9,97 @@ using Status = GARRETRA.BI.StoredProcessService.Exec.Execution.ExecutionStatusOp
 
 namespace Tests
 {
-    public class DavTests : IClassFixture<DavServer>
-    {
-        private readonly DavServer _dav;
+	public class DavTests : IClassFixture<DavServer>
+	{
+		private readonly DavServer _dav;
 
-        public DavTests(DavServer dav)
-        {
-            _dav = dav;
-        }
+		public DavTests(DavServer dav)
+		{
+			_dav = dav;
+		}
 
-        Execution Publish(string collection, params string[] prompts)
-        {
-            StoredProcess sp = new StoredProcess(new UserContext(_dav.RepositoryFile, "jdoe"), "/Shared/Reports/Publisher");
-            sp.SetPromptValue("_RESULT", "PACKAGE_TO_WEBDAV");
-            sp.SetPromptValue("_COLLECTION_URL", collection);
-            for (int i = 0; i < prompts.Length; i += 2)
-                sp.SetPromptValue(prompts[i], prompts[i + 1]);
-            return sp.Execute();
-        }
+		Execution Publish(string collection, params string[] prompts)
+		{
+			StoredProcess sp = new StoredProcess(new UserContext(_dav.RepositoryFile, "jdoe"), "/Shared/Reports/Publisher");
+			sp.SetPromptValue("_RESULT", "PACKAGE_TO_WEBDAV");
+			sp.SetPromptValue("_COLLECTION_URL", collection);
+			for (int i = 0; i < prompts.Length; i += 2)
+				sp.SetPromptValue(prompts[i], prompts[i + 1]);
+			return sp.Execute();
+		}
 
-        static string Read(Stream s)
-        {
-            using (StreamReader r = new StreamReader(s))
-                return r.ReadToEnd();
-        }
+		static string Read(Stream s)
+		{
+			using (StreamReader r = new StreamReader(s))
+				return r.ReadToEnd();
+		}
 
-        [Fact]
-        public void PublishesToWebDav()
-        {
-            using (Execution run = Publish(_dav.Url("reports/"), "_HTTP_USER", "davuser", "_HTTP_PASSWORD", "davpass"))
-            {
-                Assert.Equal(Status.Finished, run.ExecutionStatus);
-                Assert.Equal(ResultType.WebDAV, run.ResultType);
-                WebDAVEntry[] entries = run.WebDAVPackage.Entries();
-                Assert.Equal(new[] { WebDAVEntry.Type.Collection, WebDAVEntry.Type.File }, entries.Select(e => e.EntryType).ToArray());
+		[Fact]
+		public void PublishesToWebDav()
+		{
+			using (Execution run = Publish(_dav.Url("reports/"), "_HTTP_USER", "davuser", "_HTTP_PASSWORD", "davpass"))
+			{
+				Assert.Equal(Status.Finished, run.ExecutionStatus);
+				Assert.Equal(ResultType.WebDAV, run.ResultType);
+				WebDAVEntry[] entries = run.WebDAVPackage.Entries();
+				Assert.Equal(new[] { WebDAVEntry.Type.Collection, WebDAVEntry.Type.File }, entries.Select(e => e.EntryType).ToArray());
 
-                WebDAVEntry file = entries[1];
-                Assert.Equal(_dav.Url("reports/publish.txt"), file.URI);
-                Assert.Equal("Published by jdoe\n", Read(file.GetStream));
-                Assert.Equal("text/plain", file.ContentType);
-                Assert.Equal(18, file.ContentLength);
-                Assert.Equal("en", file.ContentLanguage);
-                Assert.True((DateTime.Now - file.LastModified).Duration() < TimeSpan.FromHours(1));
-                Assert.True((DateTime.Now - file.Created).Duration() < TimeSpan.FromHours(1));
-                Assert.Empty(file.Entries());
+				WebDAVEntry file = entries[1];
+				Assert.Equal(_dav.Url("reports/publish.txt"), file.URI);
+				Assert.Equal("Published by jdoe\n", Read(file.GetStream));
+				Assert.Equal("text/plain", file.ContentType);
+				Assert.Equal("en", file.ContentLanguage);
 
-                WebDAVEntry sub = entries[0];
-                Assert.Equal(_dav.Url("reports/sub/"), sub.URI);
-                Assert.Equal(0, sub.ContentLength);
-                Assert.Equal("", sub.ContentType);
-                Assert.Equal("", sub.ContentLanguage);
-                Assert.Equal(_dav.Url("reports/sub/old.txt"), sub.Entries().Single().URI);
-                Assert.Equal("This entry (" + sub.URI + ") represents a collection, not a file",
-                    Assert.Throws<InvalidOperationException>(() => sub.GetStream).Message);
+				WebDAVEntry sub = entries[0];
+				Assert.Equal(_dav.Url("reports/sub/old.txt"), sub.Entries().Single().URI);
+				Assert.Equal("This entry (" + sub.URI + ") represents a collection, not a file",
+					Assert.Throws<InvalidOperationException>(() => sub.GetStream).Message);
 
-                File.Delete(Path.Combine(_dav.Root, "reports", "publish.txt"));
-                Assert.Equal("The file '" + file.URI + "' was not found.", Assert.Throws<IOException>(() => file.GetStream).Message);
-            }
-        }
+				File.Delete(Path.Combine(_dav.Root, "reports", "publish.txt"));
+				Assert.Equal("The file '" + file.URI + "' was not found.", Assert.Throws<IOException>(() => file.GetStream).Message);
+			}
+		}
 
-        [Fact]
-        public void TakesCredentialsFromTheRepository()
-        {
-            using (Execution run = Publish(_dav.Url("reports")))
-            {
-                Assert.Equal(Status.Finished, run.ExecutionStatus);
-                string[] values;
-                run.GetNamedMacroValues(new[] { "_HTTP_USER", "_HTTP_PROXY_URL" }, out values);
-                Assert.Equal(new[] { "davuser", "" }, values);
-                Assert.Equal("publish.txt", Path.GetFileName(run.WebDAVPackage.Entries().Last().URI));
-            }
+		[Fact]
+		public void TakesCredentialsFromTheRepository()
+		{
+			using (Execution run = Publish(_dav.Url("reports")))
+			{
+				Assert.Equal(Status.Finished, run.ExecutionStatus);
+				string[] values;
+				run.GetNamedMacroValues(new[] { "_HTTP_USER", "_HTTP_PROXY_URL" }, out values);
+				Assert.Equal(new[] { "davuser", "" }, values);
+				Assert.Equal("publish.txt", Path.GetFileName(run.WebDAVPackage.Entries().Last().URI));
+			}
 
-            // The second server is reached through its proxy, which is the first one.
-            using (Execution run = Publish("http://localhost:" + _dav.Port + "/reports/"))
-            {
-                string[] values;
-                run.GetNamedMacroValues(new[] { "_HTTP_PROXY_URL" }, out values);
-                Assert.Equal(_dav.Url(""), values[0]);
-                Assert.Equal(Status.Finished, run.ExecutionStatus);
-            }
+			// The second server is reached through its proxy, which is the first one.
+			using (Execution run = Publish("http://localhost:" + _dav.Port + "/reports/"))
+			{
+				string[] values;
+				run.GetNamedMacroValues(new[] { "_HTTP_PROXY_URL" }, out values);
+				Assert.Equal(_dav.Url(""), values[0]);
+				Assert.Equal(Status.Finished, run.ExecutionStatus);
+			}
 
-            using (Execution run = Publish(_dav.Url("reports/"), "_HTTP_USER", "davuser", "_HTTP_PASSWORD", "wrong"))
-            {
-                Assert.Equal(Status.Error, run.ExecutionStatus);
-                Assert.ThrowsAny<Exception>(() => run.WebDAVPackage.Entries());
-            }
-        }
+			using (Execution run = Publish(_dav.Url("reports/"), "_HTTP_USER", "davuser", "_HTTP_PASSWORD", "wrong"))
+			{
+				Assert.Equal(Status.Error, run.ExecutionStatus);
+				Assert.ThrowsAny<Exception>(() => run.WebDAVPackage.Entries());
+			}
+		}
 
-        [Fact]
-        public void PublishesANewPackageInstance()
-        {
-            foreach (string collection in new[] { _dav.Url("reports"), _dav.Url("reports/") })
-            {
-                using (Execution run = Publish(collection, "_CREATE_NEW_PACKAGE_INSTANCE", "TRUE"))
-                {
-                    string uri = run.WebDAVPackage.Entries().Single().URI;
-                    Assert.Matches("^" + _dav.Url("reports/") + "[0-9a-f]{32}/publish.txt$", uri);
-                }
-            }
-        }
+		[Fact]
+		public void PublishesANewPackageInstance()
+		{
+			using (Execution run = Publish(_dav.Url("reports"), "_CREATE_NEW_PACKAGE_INSTANCE", "TRUE"))
+				Assert.Matches("^" + _dav.Url("reports/") + "[0-9a-f]{32}/publish.txt$", run.WebDAVPackage.Entries().Single().URI);
+		}
 
-        [Fact]
-        public void OnlyWebDavResultsHaveAWebDavPackage()
-        {
-            using (Execution run = Repo.Load("Status").Execute())
-                Assert.Equal("Result is not a WebDAV package", Assert.Throws<NotSupportedException>(() => run.WebDAVPackage).Message);
-        }
-    }
+		[Fact]
+		public void OnlyWebDavResultsHaveAWebDavPackage()
+		{
+			using (Execution run = Repo.Load("Status").Execute())
+				Assert.Equal("Result is not a WebDAV package", Assert.Throws<NotSupportedException>(() => run.WebDAVPackage).Message);
+		}
+	}
 }

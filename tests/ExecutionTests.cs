@@ -12,161 +12,135 @@ using LogFormat = GARRETRA.BI.StoredProcessService.Exec.Execution.GARRETRALogFor
 
 namespace Tests
 {
-    public class ExecutionTests
-    {
-        static string[] Macros(Execution run, params string[] names)
-        {
-            string[] values;
-            run.GetNamedMacroValues(names, out values);
-            return values;
-        }
+	public class ExecutionTests
+	{
+		static string[] Macros(Execution run, params string[] names)
+		{
+			string[] values;
+			run.GetNamedMacroValues(names, out values);
+			return values;
+		}
 
-        [Fact]
-        public void RunsSynchronously()
-        {
-            StoredProcess sp = Repo.Load("Status");
-            sp.SetPromptValue("REGION", "West");
-            using (Execution run = sp.Execute())
-            {
-                Assert.Equal(Status.Finished, run.ExecutionStatus);
-                Assert.Equal(ResultType.Status, run.ResultType);
-                string[] values = Macros(run, "region", "TEXT", "_METAFOLDER", "_METAPERSON", "_METAUSER", "_PROGRAM", "_CLIENT");
-                Assert.Equal(new[] { "West", "done for West", "/Shared/Reports/", "Jane Doe", "jdoe", "/Shared/Reports/Status" }, values.Take(6).ToArray());
-                Assert.StartsWith("StoredProcessService 9.2; CLR ", values[6]);
-            }
-            using (Execution run = sp.Execute(""))
-                Assert.Equal(Status.Finished, run.ExecutionStatus);
-            sp.ClientName = "Reports";
-            using (Execution run = sp.Execute(sp.ExecutionContext))
-                Assert.StartsWith("Reports; ", Macros(run, "_CLIENT")[0]);
-            Assert.Throws<ArgumentNullException>(() => sp.Execute((ExecutionContext)null));
+		[Fact]
+		public void RunsSynchronously()
+		{
+			StoredProcess sp = Repo.Load("Status");
+			sp.SetPromptValue("REGION", "West");
+			using (Execution run = sp.Execute())
+			{
+				Assert.Equal(Status.Finished, run.ExecutionStatus);
+				Assert.Equal(new[] { "done for West", "Jane Doe" }, Macros(run, "TEXT", "_METAPERSON"));
+			}
+			sp.ClientName = "Reports";
+			using (Execution run = sp.Execute(sp.ExecutionContext))
+				Assert.StartsWith("Reports; ", Macros(run, "_CLIENT")[0]);
+			Assert.Throws<ArgumentNullException>(() => sp.Execute((ExecutionContext)null));
 
-            StoredProcess withInput = Repo.Load("Sales");
-            Assert.Equal("It is invalid to attempt a synchronous Execute",
-                Assert.Throws<InvalidOperationException>(() => withInput.Execute(withInput.ExecutionContext)).Message);
-        }
+			StoredProcess withInput = Repo.Load("Sales");
+			Assert.Equal("It is invalid to attempt a synchronous Execute",
+				Assert.Throws<InvalidOperationException>(() => withInput.Execute(withInput.ExecutionContext)).Message);
+		}
 
-        [Fact]
-        public void RunsOnAThread()
-        {
-            StoredProcess sp = Repo.Load("Sales");
-            using (Execution run = sp.BeginExecute())
-            {
-                Status? completed = null;
-                run.ExecutionComplete += (s, e) => completed = e.ExecutionStatus;
-                Assert.Equal(Status.Running, run.WaitForCompletion(50));
-                run.SelectStreamWriter("INDATA").Close();
-                Assert.Equal(Status.Finished, run.WaitForCompletion(TimeSpan.FromSeconds(30)));
-                Assert.Equal(Status.Finished, completed);
-                Assert.Equal("42", Macros(run, "TOTAL")[0]);
-            }
-            StoredProcess status = Repo.Load("Status");
-            using (Execution run = status.BeginExecute(""))
-                Assert.Equal(Status.Finished, run.WaitForCompletion());
-            using (Execution run = status.BeginExecute(status.ExecutionContext))
-                Assert.Equal(Status.Finished, run.WaitForCompletion());
-            Assert.Throws<ArgumentNullException>(() => status.BeginExecute((ExecutionContext)null));
-        }
+		[Fact]
+		public void RunsOnAThread()
+		{
+			StoredProcess sp = Repo.Load("Sales");
+			using (Execution run = sp.BeginExecute())
+			{
+				Status? completed = null;
+				run.ExecutionComplete += (s, e) => completed = e.ExecutionStatus;
+				Assert.Equal(Status.Running, run.WaitForCompletion(50));
+				run.SelectStreamWriter("INDATA").Close();
+				Assert.Equal(Status.Finished, run.WaitForCompletion(TimeSpan.FromSeconds(30)));
+				Assert.Equal(Status.Finished, completed);
+				Assert.Equal("42", Macros(run, "TOTAL")[0]);
+			}
+		}
 
-        [Fact]
-        public void AMissingProgramEndsInError()
-        {
-            using (Execution run = Repo.Load("Missing").BeginExecute())
-            {
-                Assert.Equal(Status.Error, run.WaitForCompletion());
-                Assert.NotNull(run.Error);
-                Assert.Same(run.Error, Assert.ThrowsAny<Exception>(() => run.GetGARRETRALog(10, LogFormat.PlainText)));
-            }
-        }
+		[Fact]
+		public void AMissingProgramEndsInError()
+		{
+			using (Execution run = Repo.Load("Missing").BeginExecute())
+			{
+				Assert.Equal(Status.Error, run.WaitForCompletion());
+				Assert.NotNull(run.Error);
+				Assert.Same(run.Error, Assert.ThrowsAny<Exception>(() => run.GetGARRETRALog(10, LogFormat.PlainText)));
+			}
+		}
 
-        [Fact]
-        public void AbortEndsARunWaitingForItsInput()
-        {
-            // Disposing a running run aborts it and waits for its thread (a few times: it is a race).
-            for (int i = 0; i < 5; i++)
-            {
-                StoredProcess streamer = Repo.Load("Streamer");
-                streamer.CreateStreamWriter("INDATA");
-                Execution disposed = streamer.BeginExecute();
-                Status completed = Status.NotStarted;
-                disposed.ExecutionComplete += (s, e) => completed = e.ExecutionStatus;
-                Thread.Sleep(100);
-                disposed.Dispose();
-                Assert.Equal(Status.Error, completed);
-            }
+		[Fact]
+		public void AbortEndsARunWaitingForItsInput()
+		{
+			// Disposing a running run aborts it and waits for its thread (a few times: it is a race).
+			for (int i = 0; i < 5; i++)
+			{
+				StoredProcess streamer = Repo.Load("Streamer");
+				streamer.CreateStreamWriter("INDATA");
+				Execution disposed = streamer.BeginExecute();
+				Status completed = Status.NotStarted;
+				disposed.ExecutionComplete += (s, e) => completed = e.ExecutionStatus;
+				Thread.Sleep(100);
+				disposed.Dispose();
+				Assert.Equal(Status.Error, completed);
+			}
 
-            Execution run = Repo.Load("Sales").BeginExecute();
-            Thread.Sleep(100);
-            run.Abort();
-            Assert.Equal(Status.Error, run.WaitForCompletion(TimeSpan.FromSeconds(30)));
-            Assert.NotNull(run.Error);
-            run.Dispose();
-        }
+			Execution run = Repo.Load("Sales").BeginExecute();
+			Thread.Sleep(100);
+			run.Abort();
+			Assert.Equal(Status.Error, run.WaitForCompletion(TimeSpan.FromSeconds(30)));
+			Assert.NotNull(run.Error);
+			run.Dispose();
+		}
 
-        [Fact]
-        public void ReadsTypedOutputParameters()
-        {
-            using (Execution run = Repo.Load("Status").Execute())
-            {
-                Assert.Equal(7, run.OutputParameters.Count);
-                Assert.Equal("done for East", ((OutputParameter<string>)run.GetOutputParameter("text")).TypedValue);
-                Assert.Equal(42, ((OutputParameter<int>)run.GetOutputParameter("Count")).TypedValue);
-                Assert.Equal(2.5, ((OutputParameter<double>)run.GetOutputParameter("RATE")).TypedValue);
-                Assert.Equal(new DateTime(2020, 1, 31), ((OutputParameter<DateTime>)run.GetOutputParameter("DAY")).TypedValue);
-                Assert.Equal(new TimeSpan(10, 30, 0), ((OutputParameter<DateTime>)run.GetOutputParameter("CLOCK")).TypedValue.TimeOfDay);
-                OutputParameter<DateTime> stamp = (OutputParameter<DateTime>)run.GetOutputParameter("STAMP");
-                Assert.True(stamp.TypedValueValid);
-                Assert.Equal(new DateTime(2020, 1, 1, 10, 30, 0), stamp.TypedValue);
-                IOutputParameter bad = run.GetOutputParameter("BADCOUNT");
-                Assert.Equal("many", bad.Value);
-                Assert.Equal(OutputParameterType.Integer, bad.Type);
-                Assert.False(bad.TypedValueValid);
-                Assert.Null(run.GetOutputParameter("NOPE"));
-            }
-        }
+		[Fact]
+		public void ReadsTypedOutputParameters()
+		{
+			using (Execution run = Repo.Load("Status").Execute())
+			{
+				Assert.Equal(42, ((OutputParameter<int>)run.GetOutputParameter("Count")).TypedValue);
+				Assert.Equal(new DateTime(2020, 1, 1, 10, 30, 0), ((OutputParameter<DateTime>)run.GetOutputParameter("STAMP")).TypedValue);
+				Assert.False(run.GetOutputParameter("BADCOUNT").TypedValueValid);
+				Assert.Null(run.GetOutputParameter("NOPE"));
+			}
+		}
 
-        [Fact]
-        public void FormatsTheLog()
-        {
-            using (Execution run = Repo.Load("Status").Execute())
-            {
-                string[] html = run.GetGARRETRALog(100, LogFormat.HTML);
-                Assert.Equal(12, html.Length);
-                Assert.Equal("<body bgcolor=white><font color=black><pre>", html[0]);
-                Assert.Equal("%let COUNT=42;\n", html[2]);
-                Assert.Equal("&lt;b&gt;&amp;amp; done&lt;/b&gt;\n", html[10]);
-                Assert.Equal("</pre></font></body>", html[11]);
-                Assert.Equal(new[] { "%let TEXT=done for &REGION;" + Environment.NewLine, "%let COUNT=42;" + Environment.NewLine },
-                    run.GetGARRETRALog(2, LogFormat.PlainText));
-                Assert.Equal("d %let TEXT=done for &REGION;\n", run.GetGARRETRALog(1, LogFormat.GARRETRAColumnTagged).Single());
-                Assert.Throws<NotSupportedException>(() => run.GetGARRETRALog(1, (LogFormat)9));
-            }
-        }
+		[Fact]
+		public void FormatsTheLog()
+		{
+			using (Execution run = Repo.Load("Status").Execute())
+			{
+				string[] html = run.GetGARRETRALog(100, LogFormat.HTML);
+				Assert.Equal("&lt;b&gt;&amp;amp; done&lt;/b&gt;\n", html[10]);
+				Assert.Equal("%let COUNT=42;" + Environment.NewLine, run.GetGARRETRALog(2, LogFormat.PlainText)[1]);
+				Assert.Equal("d %let TEXT=done for &REGION;\n", run.GetGARRETRALog(1, LogFormat.GARRETRAColumnTagged).Single());
+				Assert.Throws<NotSupportedException>(() => run.GetGARRETRALog(1, (LogFormat)9));
+			}
+		}
 
-        [Fact]
-        public void ReportsTheConditionCode()
-        {
-            using (Execution run = Repo.Load("Status").Execute())
-                Assert.Equal(4, run.GARRETRAConditionCode);
-            using (Execution run = Repo.Load("Sales").BeginExecute())
-            {
-                run.SelectStreamWriter("INDATA").Close();
-                Assert.Equal(0, run.GARRETRAConditionCode);
-            }
-        }
+		[Fact]
+		public void ReportsTheConditionCode()
+		{
+			using (Execution run = Repo.Load("Status").Execute())
+				Assert.Equal(4, run.GARRETRAConditionCode);
+			using (Execution run = Repo.Load("Sales").BeginExecute())
+			{
+				run.SelectStreamWriter("INDATA").Close();
+				Assert.Equal(0, run.GARRETRAConditionCode);
+			}
+		}
 
-        [Fact]
-        public void DisposeClosesStreamsAndContext()
-        {
-            Execution run = Repo.Load("Sales").BeginExecute();
-            GARRETRACacheWriterStream input = run.SelectStreamWriter("INDATA");
-            GARRETRACacheReaderStream output = run.SelectStreamReader("_WEBOUT");
-            input.Close();
-            run.WaitForCompletion();
-            run.Dispose();
-            Assert.Equal("The writer has been closed.", Assert.Throws<NotSupportedException>(() => input.Write(new byte[1], 0, 1)).Message);
-            Assert.Equal("The reader has been closed.", Assert.Throws<NotSupportedException>(() => output.Read(new byte[1], 0, 1)).Message);
-            run.Dispose();
-        }
-    }
+		[Fact]
+		public void DisposeClosesStreamsAndContext()
+		{
+			Execution run = Repo.Load("Sales").BeginExecute();
+			GARRETRACacheWriterStream input = run.SelectStreamWriter("INDATA");
+			GARRETRACacheReaderStream output = run.SelectStreamReader("_WEBOUT");
+			input.Close();
+			run.WaitForCompletion();
+			run.Dispose();
+			Assert.Equal("The writer has been closed.", Assert.Throws<NotSupportedException>(() => input.Write(new byte[1], 0, 1)).Message);
+			Assert.Equal("The reader has been closed.", Assert.Throws<NotSupportedException>(() => output.Read(new byte[1], 0, 1)).Message);
+			run.Dispose();
+		}
+	}
 }

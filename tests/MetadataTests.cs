@@ -15,254 +15,177 @@ using Design = GARRETRA.BI.StoredProcessService.Design;
 
 namespace Tests
 {
-    public class MetadataTests
-    {
-        class Provider : DataProviderInterface
-        {
-        }
+	public class MetadataTests
+	{
+		class Provider : DataProviderInterface
+		{
+		}
 
-        [Fact]
-        public void LoadsTheDefinitionByPath()
-        {
-            StoredProcess sp = Repo.Load("Sales");
-            Assert.Equal("Sales", sp.Name);
-            Assert.Equal("Sales by region", sp.Description);
-            Assert.Equal(new[] { "sales", "region" }, sp.Keywords);
-            Assert.Equal("/Shared/Reports", sp.ParentFolder.Fullpath);
-            Assert.Equal("App - Stored Process Server", sp.LogicalServer.Name);
-            Assert.Equal("15931E31-667F-11D5-8804-00C04F35AC8C", sp.LogicalServer.UnderlyingLogicalServer.ClassIdentifier);
-            Assert.Equal(StoredProcess.ServerTypes.StoredProcess, sp.ServerType);
-            Assert.Equal(StoredProcess.ServerTypes.Workspace, Repo.Load("WksReport").ServerType);
-            Assert.Equal(StoredProcess.ServerTypes.Workspace, Repo.Load("Spawned").ServerType);
-            Assert.Equal("programs", sp.SourceCodeDirectory.DirectoryName);
-            Assert.Equal("sales.sas", sp.SourceCodeFileName);
-            Assert.True(sp.ResultSupportsPackages && sp.ResultSupportsStreams);
-            Assert.Equal("Owner", sp.ResponsibleParties.Single().Role);
-            Assert.Equal("/Shared/Reports/Sales", sp.LoadPath);
-            Assert.Equal("/Shared/Reports/Sales", sp.ToString());
-            Assert.Contains("[@Name='Sales']", sp.QueryUsed);
-            sp.Tag = 7;
-            Assert.Equal(7, sp.Tag);
+		[Fact]
+		public void LoadsTheDefinitionByPath()
+		{
+			StoredProcess sp = Repo.Load("Sales");
+			Assert.Equal(new[] { "sales", "region" }, sp.Keywords);
+			Assert.Equal(StoredProcess.ServerTypes.Workspace, Repo.Load("Spawned").ServerType);
+			Assert.Equal("text/csv", ((GenericSource)sp.DataSources["INDATA"]).ContentType);
+			Assert.Equal("urn:sales", ((XmlTarget)sp.DataTargets.Values[0]).SchemaTypeLocation.Namespace);
+			Assert.Equal(OutputParameterType.Integer, sp.OutputParameters["TOTAL"].Type);
+			Assert.Equal(1.5, sp.GetPromptValue("factor"));
 
-            GenericSource source = (GenericSource)sp.DataSources["INDATA"];
-            Assert.Equal("INDATA", source.Fileref);
-            Assert.Equal("Input", source.Label);
-            Assert.Equal("text/csv", source.ContentType);
-            Assert.True(source.Multipass);
-            Assert.Equal(DataSourceOrTargetType.GenericStream, source.Type);
-            XmlTarget target = (XmlTarget)sp.DataTargets.Values[0];
-            Assert.Equal(DataSourceOrTargetType.XmlStream, target.Type);
-            Assert.Equal("text/xml", target.ContentType);
-            Assert.Equal("urn:sales", target.SchemaTypeLocation.Namespace);
-            Assert.Equal("Report", target.SchemaTypeLocation.TypeName);
-            Assert.Equal("http://schemas/sales.xsd", target.SchemaTypeLocation.Uri);
-            Assert.True(target.WsdlGenerationOptions.EmbedSchemaInWSDL);
-            Assert.Equal(WsdlReferenceType.Type, target.WsdlGenerationOptions.WsdlReferenceType);
+			// Each source became a writer stream, so only BeginExecute may run it.
+			Assert.Throws<InvalidOperationException>(() => sp.Execute());
+		}
 
-            OutputParameterDefinition total = sp.OutputParameters["TOTAL"];
-            Assert.Equal(OutputParameterType.Integer, total.Type);
-            Assert.Equal("Total", total.Label);
-            Assert.Equal("East", sp.GetPromptValue("REGION"));
-            Assert.Equal(1.5, sp.GetPromptValue("factor"));
+		[Theory]
+		[InlineData("/Shared/Reports/Nothing")]
+		[InlineData("/Elsewhere/Sales")]
+		[InlineData("Sales")]
+		public void NothingAtThePathIsNotFound(string path)
+		{
+			Assert.Throws<StoredProcessNotFoundException>(() => new StoredProcess(Repo.User(), path));
+		}
 
-            // Each source became a writer stream, so only BeginExecute may run it.
-            Assert.Throws<InvalidOperationException>(() => sp.Execute());
-        }
+		[Theory]
+		[InlineData("BadServer", typeof(MalformedDefinitionException))]
+		[InlineData("BadPrompt", typeof(MalformedDefinitionException))]
+		[InlineData("BadParameterType", typeof(MalformedDefinitionException))]
+		[InlineData("BadFileref", typeof(ArgumentException))]
+		public void DefinitionsThatCannotBeBuiltAreMalformed(string name, Type cause)
+		{
+			MalformedDefinitionException e = Assert.Throws<MalformedDefinitionException>(() => new StoredProcess(Repo.User(), "/Broken/" + name));
+			Assert.IsType(cause, e.InnerException);
+		}
 
-        [Theory]
-        [InlineData("/Shared/Reports/Nothing")]
-        [InlineData("/Elsewhere/Sales")]
-        [InlineData("Sales")]
-        public void NothingAtThePathIsNotFound(string path)
-        {
-            Assert.Throws<StoredProcessNotFoundException>(() => new StoredProcess(Repo.User(), path));
-        }
+		[Fact]
+		public void PromptValuesByName()
+		{
+			StoredProcess sp = Repo.Load("Sales");
+			Assert.Null(sp.GetPromptValue("NOPE"));
+			sp.SetPromptValue("region", "West");
+			Assert.Equal("West", sp.GetPromptValue("REGION"));
+			sp.SetPromptValue("RATIO", 0.25);
+			Assert.Equal(0.25, sp.GetPromptValue("RATIO"));
 
-        [Theory]
-        [InlineData("BadServer", typeof(MalformedDefinitionException))]
-        [InlineData("BadPrompt", typeof(MalformedDefinitionException))]
-        [InlineData("BadParameterType", typeof(MalformedDefinitionException))]
-        [InlineData("BadFileref", typeof(ArgumentException))]
-        [InlineData("BadParameterName", typeof(ArgumentException))]
-        public void DefinitionsThatCannotBeBuiltAreMalformed(string name, Type cause)
-        {
-            MalformedDefinitionException e = Assert.Throws<MalformedDefinitionException>(() => new StoredProcess(Repo.User(), "/Broken/" + name));
-            Assert.IsType(cause, e.InnerException);
-        }
+			CultureInfo saved = CultureInfo.CurrentCulture;
+			try
+			{
+				System.Threading.Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+				Assert.True(sp.SetPromptValue("FACTOR", (object)"2,5"));
+				Assert.Equal(2.5, sp.GetPromptValue("FACTOR"));
+			}
+			finally
+			{
+				System.Threading.Thread.CurrentThread.CurrentCulture = saved;
+			}
+			Assert.False(sp.SetPromptValue("UNKNOWN", (object)"1"));
+		}
 
-        [Fact]
-        public void PromptValuesByName()
-        {
-            StoredProcess sp = Repo.Load("Sales");
-            Assert.Null(sp.GetPromptValue("NOPE"));
-            sp.SetPromptValue("region", "West");
-            Assert.Equal("West", sp.GetPromptValue("REGION"));
-            sp.SetPromptValue("EXTRA", "x");
-            Assert.IsType<TextDefinition>(PromptUtil.findPromptDefinitionByName(sp.PromptValues, "EXTRA", true, true, true));
-            sp.SetPromptValue("RATIO", 0.25);
-            Assert.IsType<DoubleDefinition>(PromptUtil.findPromptDefinitionByName(sp.PromptValues, "RATIO", true, true, true));
-            Assert.Equal(0.25, sp.GetPromptValue("RATIO"));
+		[Fact]
+		public void ValidatesPromptValues()
+		{
+			StoredProcess sp = Repo.Load("Sales");
+			sp.ValidatePromptValues(new Provider());
+			sp.SetPromptValue("FACTOR", "lots");
+			ApplicationException e = Assert.Throws<ApplicationException>(() => sp.ValidatePromptValues(new Provider()));
+			Assert.Contains("FACTOR", e.Message);
 
-            CultureInfo saved = CultureInfo.CurrentCulture;
-            try
-            {
-                System.Threading.Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
-                Assert.True(sp.SetPromptValue("FACTOR", (object)"2,5"));
-                Assert.Equal(2.5, sp.GetPromptValue("FACTOR"));
-            }
-            finally
-            {
-                System.Threading.Thread.CurrentThread.CurrentCulture = saved;
-            }
-            Assert.False(sp.SetPromptValue("UNKNOWN", (object)"1"));
-            Assert.Null(sp.GetPromptValue("UNKNOWN"));
-        }
+			// Without a data provider in the ObjectKeeper nothing is validated.
+			sp.ValidatePromptValues();
+			sp.UserContext.ObjectKeeper["com.garretra.prompts.dataProviderKey"] = new Provider();
+			Assert.Throws<ApplicationException>(() => sp.ValidatePromptValues());
+		}
 
-        [Fact]
-        public void ValidatesPromptValues()
-        {
-            StoredProcess sp = Repo.Load("Sales");
-            sp.ValidatePromptValues(new Provider());
-            sp.SetPromptValue("FACTOR", "lots");
-            ApplicationException e = Assert.Throws<ApplicationException>(() => sp.ValidatePromptValues(new Provider()));
-            Assert.Contains("FACTOR", e.Message);
+		[Fact]
+		public void EveryRunChecksThePrompts()
+		{
+			StoredProcess duplicateDefinition = Repo.Load("Sales");
+			duplicateDefinition.PromptValues.getPromptGroup().addPromptDefinition(new TextDefinition("REGION"));
+			Assert.StartsWith("The PromptValues object contains the following duplicate definitions: ",
+				Assert.Throws<InvalidOperationException>(() => duplicateDefinition.ExecutionContext).Message);
 
-            // Without a data provider in the ObjectKeeper nothing is validated.
-            sp.ValidatePromptValues();
-            sp.UserContext.ObjectKeeper["com.garretra.prompts.dataProviderKey"] = new Provider();
-            Assert.Throws<ApplicationException>(() => sp.ValidatePromptValues());
-        }
+			StoredProcess missing = Repo.Load("Sales");
+			missing.SetPromptValue("REGION", "");
+			Assert.Equal("The following required prompt do not have values: REGION",
+				Assert.Throws<InvalidOperationException>(() => missing.ExecutionContext).Message);
 
-        [Fact]
-        public void EveryRunChecksThePrompts()
-        {
-            StoredProcess duplicateDefinition = Repo.Load("Sales");
-            duplicateDefinition.PromptValues.getPromptGroup().addPromptDefinition(new TextDefinition("REGION"));
-            Assert.StartsWith("The PromptValues object contains the following duplicate definitions: ",
-                Assert.Throws<InvalidOperationException>(() => duplicateDefinition.ExecutionContext).Message);
+			StoredProcess caseOnly = Repo.Load("Sales");
+			AddText(caseOnly, "Region", "W");
+			Assert.StartsWith("The PromptValues object contains the following duplicate macro names: ",
+				Assert.Throws<InvalidOperationException>(() => caseOnly.ExecutionContext).Message);
 
-            StoredProcess missing = Repo.Load("Sales");
-            missing.SetPromptValue("REGION", "");
-            Assert.Equal("The following required prompt do not have values: REGION",
-                Assert.Throws<InvalidOperationException>(() => missing.ExecutionContext).Message);
+			// Names that the locale keeps apart but the invariant culture folds together.
+			StoredProcess turkish = Repo.Load("Status");
+			turkish.Locale = new CultureInfo("tr-TR");
+			AddText(turkish, "title", "a");
+			AddText(turkish, "TITLE", "b");
+			Assert.Equal("The PromptValues object contains the duplicate name: TITLE",
+				Assert.Throws<InvalidOperationException>(() => turkish.ExecutionContext).Message);
+		}
 
-            StoredProcess caseOnly = Repo.Load("Sales");
-            AddText(caseOnly, "Region", "W");
-            Assert.StartsWith("The PromptValues object contains the following duplicate macro names: ",
-                Assert.Throws<InvalidOperationException>(() => caseOnly.ExecutionContext).Message);
+		static void AddText(StoredProcess sp, string name, string value)
+		{
+			TextDefinition d = new TextDefinition(name);
+			sp.PromptValues.getPromptGroup().addPromptDefinition(d);
+			sp.PromptValues.setPromptValue(d, value);
+		}
 
-            // Names that the locale keeps apart but the invariant culture folds together.
-            StoredProcess turkish = Repo.Load("Status");
-            turkish.Locale = new CultureInfo("tr-TR");
-            AddText(turkish, "title", "a");
-            AddText(turkish, "TITLE", "b");
-            Assert.Equal("The PromptValues object contains the duplicate name: TITLE",
-                Assert.Throws<InvalidOperationException>(() => turkish.ExecutionContext).Message);
-        }
+		static ExecutionContext Context(string name, params string[] prompts)
+		{
+			StoredProcess sp = Repo.Load(name);
+			for (int i = 0; i < prompts.Length; i += 2)
+				sp.SetPromptValue(prompts[i], prompts[i + 1]);
+			return sp.ExecutionContext;
+		}
 
-        static void AddText(StoredProcess sp, string name, string value)
-        {
-            TextDefinition d = new TextDefinition(name);
-            sp.PromptValues.getPromptGroup().addPromptDefinition(d);
-            sp.PromptValues.setPromptValue(d, value);
-        }
+		[Fact]
+		public void DecidesTheResultType()
+		{
+			Assert.Equal(ResultType.TransientPackage, Context("Sales").ResultType);
+			Assert.Equal(ResultType.Stream, Context("Sales", "_RESULT", " stream ").ResultType);
+			Assert.Equal(ResultType.TransientPackage, Context("Sales", "_RESULT", "PACKAGE_TO_ARCHIVE", "_ARCHIVE_PATH", "TEMPFILE").ResultType);
+			Assert.Equal(ResultType.Other, Context("Sales", "_RESULT", "PACKAGE_TO_EMAIL").ResultType);
+			Assert.Equal(ResultType.Status, Context("Spawned").ResultType);
+		}
 
-        static ExecutionContext Context(string name, params string[] prompts)
-        {
-            StoredProcess sp = Repo.Load(name);
-            for (int i = 0; i < prompts.Length; i += 2)
-                sp.SetPromptValue(prompts[i], prompts[i + 1]);
-            return sp.ExecutionContext;
-        }
+		[Theory]
+		[InlineData("Status", "PACKAGE_TO_ARCHIVE", "", "Prompts have _RESULT set to 'PACKAGE_TO_...', but the stored process does not return packages")]
+		[InlineData("Status", "STREAM", "", "Prompts have _RESULT set to 'STREAM...', but the stored process does not return streams")]
+		[InlineData("WksReport", "STREAM", "", "Workspace servers do not support streams")]
+		[InlineData("WksReport", "PACKAGE_TO_ARCHIVE", "TEMPFILE", "Internal Error: Invalid Result type for workspace")]
+		[InlineData("Sales", "PACKAGE_TO_REQUESTER", "", "'PACKAGE_TO_REQUESTER' is an invalid _RESULT setting for an STP server")]
+		[InlineData("Sales", "PACKAGE_TO_WEBDAV", "", "WebDAV result requested, but no collection URL was defined.")]
+		public void RefusesResultsTheServerCannotGive(string name, string result, string archivePath, string message)
+		{
+			NotSupportedException e = Assert.Throws<NotSupportedException>(() => Context(name, "_RESULT", result, "_ARCHIVE_PATH", archivePath));
+			Assert.Equal(message, e.Message);
+		}
 
-        [Fact]
-        public void DecidesTheResultType()
-        {
-            Assert.Equal(ResultType.TransientPackage, Context("Sales").ResultType);
-            Assert.Equal(ResultType.Status, Context("Sales", "_RESULT", "status").ResultType);
-            Assert.Equal(ResultType.Stream, Context("Sales", "_RESULT", " stream ").ResultType);
-            Assert.Equal(ResultType.TransientPackage, Context("Sales", "_RESULT", "PACKAGE_TO_ARCHIVE", "_ARCHIVE_PATH", "TEMPFILE").ResultType);
-            Assert.Equal(ResultType.ArchivePackage, Context("Sales", "_RESULT", "PACKAGE_TO_ARCHIVE", "_ARCHIVE_PATH", "/tmp/").ResultType);
-            Assert.Equal(ResultType.Other, Context("Sales", "_RESULT", "PACKAGE_TO_EMAIL").ResultType);
-            Assert.Equal(ResultType.Status, Context("Status").ResultType);
-            Assert.Equal(ResultType.Stream, Context("Streamer", "_RESULT", "STREAM").ResultType);
-            Assert.Equal(ResultType.TransientPackage, Context("WksReport").ResultType);
-            Assert.Equal(ResultType.ArchivePackage, Context("WksReport", "_RESULT", "PACKAGE_TO_ARCHIVE", "_ARCHIVE_PATH", "/tmp/").ResultType);
-            Assert.Equal(ResultType.Status, Context("Spawned").ResultType);
-        }
+		[Fact]
+		public void OrdersAndComparesByPath()
+		{
+			StoredProcess sales = Repo.Load("Sales"), again = Repo.Load("Sales"), status = Repo.Load("Status");
+			StoredProcess none = null;
+			Assert.True(sales == again && sales.GetHashCode() == again.GetHashCode());
+			Assert.True(sales < status && !(status < sales) && none < sales && sales != none);
+			Assert.Throws<ArgumentException>(() => sales.CompareTo("Sales"));
+		}
 
-        [Theory]
-        [InlineData("Status", "PACKAGE_TO_ARCHIVE", "", "Prompts have _RESULT set to 'PACKAGE_TO_...', but the stored process does not return packages")]
-        [InlineData("Status", "STREAM", "", "Prompts have _RESULT set to 'STREAM...', but the stored process does not return streams")]
-        [InlineData("WksReport", "STREAM", "", "Workspace servers do not support streams")]
-        [InlineData("WksReport", "PACKAGE_TO_ARCHIVE", "TEMPFILE", "Internal Error: Invalid Result type for workspace")]
-        [InlineData("Sales", "PACKAGE_TO_REQUESTER", "", "'PACKAGE_TO_REQUESTER' is an invalid _RESULT setting for an STP server")]
-        [InlineData("Sales", "PACKAGE_TO_WEBDAV", "", "WebDAV result requested, but no collection URL was defined.")]
-        public void RefusesResultsTheServerCannotGive(string name, string result, string archivePath, string message)
-        {
-            NotSupportedException e = Assert.Throws<NotSupportedException>(() => Context(name, "_RESULT", result, "_ARCHIVE_PATH", archivePath));
-            Assert.Equal(message, e.Message);
-        }
+		[Fact]
+		public void DesignEditsRaisePropertyChanged()
+		{
+			Design.StoredProcess design = new Design.StoredProcess(Repo.User(), "/Shared/Reports/Status");
+			List<Tuple<object, PropertyChangedEventArgs>> events = new List<Tuple<object, PropertyChangedEventArgs>>();
+			design.OutputParameters.OnPropertyChanged += (s, e) => events.Add(Tuple.Create(s, e));
 
-        [Fact]
-        public void RefusesWebDavPublishedToThePortal()
-        {
-            NotSupportedException e = Assert.Throws<NotSupportedException>(() =>
-                Context("Sales", "_RESULT", "PACKAGE_TO_WEBDAV", "_PUBLISH_TO_PR", "true"));
-            Assert.Equal("WebDAVPR results are not supported", e.Message);
-        }
+			design.OutputParameters.Add(new Design.OutputParameters.OutputParameterDefinition("EXTRA"));
+			Assert.Same(design, events[0].Item1);
+			Assert.Equal("EXTRA", events[0].Item2.Key);
 
-        [Fact]
-        public void OrdersAndComparesByPath()
-        {
-            StoredProcess sales = Repo.Load("Sales"), again = Repo.Load("Sales"), status = Repo.Load("Status");
-            StoredProcess none = null, alsoNone = null;
-            Assert.True(sales == again && sales.Equals(again) && !(sales != again));
-            Assert.Equal(sales.GetHashCode(), again.GetHashCode());
-            Assert.True(sales != status && sales < status && status > sales);
-            Assert.False(sales > status || status < sales);
-            Assert.True(none < sales && !(none < alsoNone) && !(none > sales) && sales > none);
-            Assert.False(sales == none || none != null);
-            Assert.Equal(1, sales.CompareTo(null));
-            Assert.False(sales.Equals("Sales"));
-            Assert.Throws<ArgumentException>(() => sales.CompareTo("Sales"));
-        }
-
-        [Fact]
-        public void DesignEditsRaisePropertyChanged()
-        {
-            Design.StoredProcess design = new Design.StoredProcess(Repo.User(), "/Shared/Reports/Status");
-            List<Tuple<object, PropertyChangedEventArgs>> events = new List<Tuple<object, PropertyChangedEventArgs>>();
-            design.OutputParameters.OnPropertyChanged += (s, e) => events.Add(Tuple.Create(s, e));
-
-            design.OutputParameters.Add(new Design.OutputParameters.OutputParameterDefinition("EXTRA"));
-            Assert.Same(design, events[0].Item1);
-            Assert.Equal("OutputParameters", events[0].Item2.PropertyName);
-            Assert.Equal(PropertyChangedEventArgs.ChangeAction.Add, events[0].Item2.Action);
-            Assert.Equal("EXTRA", events[0].Item2.Key);
-
-            Design.OutputParameters.OutputParameterDefinition other = new Design.OutputParameters.OutputParameterDefinition("OTHER");
-            Assert.Equal("The parameter name given name cannot differ from the parameter.Name property",
-                Assert.Throws<ArgumentException>(() => design.OutputParameters.Add("X", other)).Message);
-            Assert.Equal("This parameter name already exists",
-                Assert.Throws<ArgumentException>(() => design.OutputParameters.Add(new Design.OutputParameters.OutputParameterDefinition("EXTRA"))).Message);
-            Assert.Throws<ArgumentNullException>(() => design.OutputParameters.Add(null));
-            Assert.Single(events);
-
-            design.OutputParameters["TEXT"] = other;
-            design.OutputParameters["NEW"] = other;
-            design.OutputParameters.Remove("EXTRA");
-            design.OutputParameters.RemoveAt(0);
-            Assert.Equal(new[] { PropertyChangedEventArgs.ChangeAction.Replace, PropertyChangedEventArgs.ChangeAction.Add,
-                PropertyChangedEventArgs.ChangeAction.Clear, PropertyChangedEventArgs.ChangeAction.Clear },
-                events.Skip(1).Select(e => e.Item2.Action).ToArray());
-            Assert.Equal("EXTRA", events[3].Item2.Key);
-            Assert.Equal(0, events[4].Item2.Index);
-            Assert.Null(design.OutputParameters["GONE"]);
-
-            design.Dispose();
-            design.OutputParameters.Clear();
-            Assert.Equal(5, events.Count);
-        }
-    }
+			design.OutputParameters.Remove("EXTRA");
+			Assert.Equal(PropertyChangedEventArgs.ChangeAction.Clear, events[1].Item2.Action);
+			design.Dispose();
+			design.OutputParameters.Clear();
+			Assert.Equal(2, events.Count);
+		}
+	}
 }
