@@ -100,7 +100,7 @@ namespace Tests
 		{
 			StoredProcess duplicateDefinition = Repo.Load("Sales");
 			duplicateDefinition.PromptValues.getPromptGroup().addPromptDefinition(new TextDefinition("REGION"));
-			Assert.StartsWith("The PromptValues object contains the following duplicate definitions: ",
+			Assert.Equal("The PromptValues object contains the following duplicate definitions: REGION",
 				Assert.Throws<InvalidOperationException>(() => duplicateDefinition.ExecutionContext).Message);
 
 			StoredProcess missing = Repo.Load("Sales");
@@ -110,7 +110,7 @@ namespace Tests
 
 			StoredProcess caseOnly = Repo.Load("Sales");
 			AddText(caseOnly, "Region", "W");
-			Assert.StartsWith("The PromptValues object contains the following duplicate macro names: ",
+			Assert.Equal("The PromptValues object contains the following duplicate macro names: REGION",
 				Assert.Throws<InvalidOperationException>(() => caseOnly.ExecutionContext).Message);
 
 			// Names that the locale keeps apart but the invariant culture folds together.

@@ -171,7 +171,7 @@ namespace GARRETRA.BI.StoredProcessService.Exec
             System.Collections.IDictionary dupDefinitions = PromptUtil.getDuplicateDefintionsByName(promptGroup);
             if (dupDefinitions.Count > 0)
             {
-                throw new InvalidOperationException(Localize.Text("The PromptValues object contains the following duplicate definitions", ConcatCollectionNames(dupDefinitions)));
+                throw new InvalidOperationException(Localize.Text("The PromptValues object contains the following duplicate definitions", ConcatCollectionNames(dupDefinitions.Keys)));
             }
 
             // Validate prompt group values...
@@ -184,7 +184,7 @@ namespace GARRETRA.BI.StoredProcessService.Exec
             System.Collections.IDictionary dupMacros = PromptUtil.getDuplicateMacrosByName(promptValues, StoredProcess.Locale);
             if (dupMacros.Count > 0)
             {
-                throw new InvalidOperationException(Localize.Text("The PromptValues object contains the following duplicate macro names", ConcatCollectionNames(dupMacros)));
+                throw new InvalidOperationException(Localize.Text("The PromptValues object contains the following duplicate macro names", ConcatCollectionNames(dupMacros.Keys)));
             }
 
             // Convert to dictionary for easier lookups and always uppercase name while we're at it...
