@@ -120,7 +120,7 @@ namespace GARRETRA.BI.AuthenticationService.ConnectionFactory
 				if (string.Equals(classId, "440196D4-90F0-11D0-9F41-00A024BB830C", StringComparison.OrdinalIgnoreCase) ||
 					string.Equals(classId, "620963ee-32bf-4128-bf5f-4b0df8ff90eb", StringComparison.OrdinalIgnoreCase))
 				{
-					WorkspaceImpl workspace = new WorkspaceImpl(userContext.RepositoryFolder);
+					WorkspaceImpl workspace = new WorkspaceImpl(userContext.RepositoryFolder, s.GetAttribute("StoredProcessService") == "1.0");
 					return new Connection(() => Com.Wrap<GARRETRA.Workspace>(workspace));
 				}
 				throw new IOMException("Logical server '" + logicalServerName + "' has an unknown class identifier " + classId);

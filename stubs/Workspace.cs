@@ -5,6 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Runtime.InteropServices;
+using System.Text.RegularExpressions;
 using System.Threading;
 using GARRETRA;
 
@@ -13,14 +14,17 @@ namespace StandIns
 	internal sealed class WorkspaceImpl : Workspace, Workspace_1_2
 	{
 		private readonly string _repositoryFolder;
+		private readonly bool _olderService;
 		private readonly string _uuid = Guid.NewGuid().ToString().ToUpperInvariant();
 		private readonly LanguageServiceImpl _languageService;
 		private bool _closed;
 
-		internal WorkspaceImpl(string repositoryFolder)
+		// An older server (olderService) offers only StoredProcessService, not StoredProcessService_1_1.
+		internal WorkspaceImpl(string repositoryFolder, bool olderService = false)
 		{
 			_repositoryFolder = repositoryFolder;
-			_languageService = new LanguageServiceImpl(repositoryFolder);
+			_olderService = olderService;
+			_languageService = new LanguageServiceImpl(repositoryFolder, olderService);
 		}
 
 		public LanguageService LanguageService
@@ -45,7 +49,7 @@ namespace StandIns
 
 		public object GetNewWorkspace()
 		{
-			return Com.Wrap<Workspace>(Open(new WorkspaceImpl(_repositoryFolder)));
+			return Com.Wrap<Workspace>(Open(new WorkspaceImpl(_repositoryFolder, _olderService)));
 		}
 
 		public void Close()
@@ -70,10 +74,10 @@ namespace StandIns
 		private int _runs;
 		private readonly StoredProcessServiceImpl _storedProcessService;
 
-		internal LanguageServiceImpl(string repositoryFolder)
+		internal LanguageServiceImpl(string repositoryFolder, bool olderService)
 		{
 			_repositoryFolder = repositoryFolder;
-			_storedProcessService = new StoredProcessServiceImpl(this);
+			_storedProcessService = olderService ? new StoredProcessServiceImpl(this) : new StoredProcessServiceImpl_1_1(this);
 		}
 
 		public StoredProcessService StoredProcessService
@@ -126,7 +130,7 @@ namespace StandIns
 		}
 	}
 
-	internal sealed class StoredProcessServiceImpl : StoredProcessService, StoredProcessService_1_1
+	internal class StoredProcessServiceImpl : StoredProcessService
 	{
 		private readonly LanguageServiceImpl _languageService;
 		private string _directory = "";
@@ -162,6 +166,37 @@ namespace StandIns
 			resultPackage = Com.Wrap<ResultPackage>(new ResultPackageImpl(Run(name, ParsePairs(parameters)).Output));
 		}
 
+		protected ProgramRun Run(string name, List<KeyValuePair<string, string>> pairs)
+		{
+			ProgramRun run = Com.Call(() => _languageService.Run(_directory, name, pairs));
+			if (!string.IsNullOrEmpty(_archivePath))
+				File.WriteAllText(_archivePath, run.Output);
+			return run;
+		}
+
+		// "name=value name2=value2": a word that does not start with a name and "=" goes on the value before it.
+		private static List<KeyValuePair<string, string>> ParsePairs(string parameters)
+		{
+			List<KeyValuePair<string, string>> pairs = new List<KeyValuePair<string, string>>();
+			foreach (string word in (parameters ?? "").Split(' '))
+			{
+				Match pair = Regex.Match(word, "^([A-Za-z_][A-Za-z0-9_]*)=(.*)$");
+				if (pair.Success)
+					pairs.Add(new KeyValuePair<string, string>(pair.Groups[1].Value, pair.Groups[2].Value));
+				else if (pairs.Count > 0)
+					pairs[pairs.Count - 1] = new KeyValuePair<string, string>(pairs[pairs.Count - 1].Key, pairs[pairs.Count - 1].Value + " " + word);
+			}
+			return pairs;
+		}
+	}
+
+	internal sealed class StoredProcessServiceImpl_1_1 : StoredProcessServiceImpl, StoredProcessService_1_1
+	{
+		internal StoredProcessServiceImpl_1_1(LanguageServiceImpl languageService)
+			: base(languageService)
+		{
+		}
+
 		public void ExecuteNameValue(string name, ref Array parameters)
 		{
 			Run(name, Pairs(parameters));
@@ -172,31 +207,11 @@ namespace StandIns
 			resultPackage = Com.Wrap<ResultPackage>(new ResultPackageImpl(Run(name, Pairs(parameters)).Output));
 		}
 
-		private ProgramRun Run(string name, List<KeyValuePair<string, string>> pairs)
-		{
-			ProgramRun run = Com.Call(() => _languageService.Run(_directory, name, pairs));
-			if (!string.IsNullOrEmpty(_archivePath))
-				File.WriteAllText(_archivePath, run.Output);
-			return run;
-		}
-
 		private static List<KeyValuePair<string, string>> Pairs(Array parameters)
 		{
 			List<KeyValuePair<string, string>> pairs = new List<KeyValuePair<string, string>>();
 			for (int i = 0; i < parameters.GetLength(0); i++)
 				pairs.Add(new KeyValuePair<string, string>((string)parameters.GetValue(i, 0), (string)parameters.GetValue(i, 1)));
-			return pairs;
-		}
-
-		private static List<KeyValuePair<string, string>> ParsePairs(string parameters)
-		{
-			List<KeyValuePair<string, string>> pairs = new List<KeyValuePair<string, string>>();
-			foreach (string pair in (parameters ?? "").Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries))
-			{
-				int eq = pair.IndexOf('=');
-				if (eq > 0)
-					pairs.Add(new KeyValuePair<string, string>(pair.Substring(0, eq), pair.Substring(eq + 1)));
-			}
 			return pairs;
 		}
 	}
