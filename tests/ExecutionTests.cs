@@ -48,11 +48,13 @@ namespace Tests
 			using (Execution run = sp.BeginExecute())
 			{
 				Status? completed = null;
-				run.ExecutionComplete += (s, e) => completed = e.ExecutionStatus;
+				string totalInHandler = null;
+				run.ExecutionComplete += (s, e) => { completed = e.ExecutionStatus; totalInHandler = Macros(run, "TOTAL")[0]; };
 				Assert.Equal(Status.Running, run.WaitForCompletion(50));
 				run.SelectStreamWriter("INDATA").Close();
 				Assert.Equal(Status.Finished, run.WaitForCompletion(TimeSpan.FromSeconds(30)));
 				Assert.Equal(Status.Finished, completed);
+				Assert.Equal("42", totalInHandler);
 				Assert.Equal("42", Macros(run, "TOTAL")[0]);
 			}
 		}

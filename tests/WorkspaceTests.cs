@@ -34,6 +34,14 @@ namespace Tests
 
 			using (Execution run = Repo.Load("Spawned").BeginExecute())
 				Assert.Equal(Status.Finished, run.WaitForCompletion());
+
+			StoredProcess older = Repo.Load("OlderWks");
+			older.SetPromptValue("NOTE", "West and East");
+			older.SetPromptValue("_RESULT", "PACKAGE_TO_ARCHIVE");
+			older.SetPromptValue("_ARCHIVE_PATH", folder);
+			older.SetPromptValue("_ARCHIVE_NAME", "older.pkg");
+			older.Execute().Dispose();
+			Assert.Equal("Note=West and East\nProgram=/Shared/Reports/OlderWks\n", File.ReadAllText(folder + "older.pkg"));
 		}
 
 		[Fact]

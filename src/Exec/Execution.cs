@@ -549,6 +549,8 @@ namespace GARRETRA.BI.StoredProcessService.Exec
                         //prompts are pairs of strings with the form "key", "value"
                         prompts.SetValue(key, i, 0);
                         prompts.SetValue(QuoteWksValue(_executionContext.Prompts[key]), i, 1);
+                        // The older interface takes the same pairs as one string: "key=value key2=value2".
+                        sb.Append(i > 0 ? " " : "").Append(key).Append('=').Append(prompts.GetValue(i, 1));
                         i++;
                     }
 
@@ -606,6 +608,7 @@ namespace GARRETRA.BI.StoredProcessService.Exec
 
                 Thread.ResetAbort();                
                 SessionManager.UnlockSession(sessionToUnlock);
+                lockedSession = false;
             }
             catch (Exception ex)
             {
@@ -712,10 +715,10 @@ namespace GARRETRA.BI.StoredProcessService.Exec
         /// <returns>The execution status</returns>
         public ExecutionStatusOptions WaitForCompletion(int timeout)
         {
-            // With no thread assigned, the current status is returned immediately, for example
-            // NotStarted. A timed wait that runs out returns the status at that moment, which may
+            // With no thread assigned, or on the execution thread itself (in an ExecutionComplete
+            // handler), the current status is returned immediately, for example NotStarted. A timed wait that runs out returns the status at that moment, which may
             // still be Running.
-            if (ExecutionThread != null)
+            if (ExecutionThread != null && ExecutionThread != Thread.CurrentThread)
                 ExecutionThread.Join(timeout);
             return _executionStatus;
         }
@@ -727,7 +730,7 @@ namespace GARRETRA.BI.StoredProcessService.Exec
         /// <returns>Execution status</returns>
         public ExecutionStatusOptions WaitForCompletion(TimeSpan timeout)
         {
-            if (ExecutionThread != null)
+            if (ExecutionThread != null && ExecutionThread != Thread.CurrentThread)
                 ExecutionThread.Join(timeout);
             return _executionStatus;
         }
@@ -738,7 +741,7 @@ namespace GARRETRA.BI.StoredProcessService.Exec
         /// <returns>Execution status</returns>
         public ExecutionStatusOptions WaitForCompletion()
         {
-            if (ExecutionThread != null)
+            if (ExecutionThread != null && ExecutionThread != Thread.CurrentThread)
                 ExecutionThread.Join();
             return _executionStatus;
         }
@@ -969,7 +972,7 @@ namespace GARRETRA.BI.StoredProcessService.Exec
 
             string oledbConnString = "Provider=garretra.IOMProvider;GARRETRA Workspace ID=" + _executionContext.Workspace.UniqueIdentifier;
 
-            OleDbCommand cmd = new OleDbCommand("select name, value, offset from sashelp.vmacro where scope='GLOBAL' or 'AUTOMATIC' order by scope desc, name, offset");
+            OleDbCommand cmd = new OleDbCommand("select name, value, offset from sashelp.vmacro where scope='GLOBAL' or scope='AUTOMATIC' order by scope desc, name, offset");
 
             using (OleDbConnection con = new OleDbConnection(oledbConnString))
             {
@@ -1188,37 +1191,37 @@ namespace GARRETRA.BI.StoredProcessService.Exec
                 switch (type[i])
                 {
                     case StoredProcessContextLineType.SPCT_LTNONE:
-                        ls = "<font color=teal><i>" + t + "</i></font>" + lineTerminator;
+                        ls += "<font color=teal><i>" + t + "</i></font>" + lineTerminator;
                         break;
                     case StoredProcessContextLineType.SPCT_LTOTHER:
-                        ls = "<strong><font color=red>" + t + "</font></strong>" + lineTerminator;
+                        ls += "<strong><font color=red>" + t + "</font></strong>" + lineTerminator;
                         break;
                     case StoredProcessContextLineType.SPCT_LTWARNING:
-                        ls = "<small><font color=navy>" + t + "</small></font>" + lineTerminator;
+                        ls += "<small><font color=navy>" + t + "</small></font>" + lineTerminator;
                         break;
                     case StoredProcessContextLineType.SPCT_LTMLOGIC:
-                        ls = "<font color=gray><i>" + t + "</i></font>" + lineTerminator;
+                        ls += "<font color=gray><i>" + t + "</i></font>" + lineTerminator;
                         break;
                     case StoredProcessContextLineType.SPCT_LTMPRINTNEST:
-                        ls = "<font color=gray>" + t + "</font>" + lineTerminator;
+                        ls += "<font color=gray>" + t + "</font>" + lineTerminator;
                         break;
                     case StoredProcessContextLineType.SPCT_LTSOURCE:
-                        ls = t + lineTerminator;
+                        ls += t + lineTerminator;
                         break;
                     case StoredProcessContextLineType.SPCT_LTUSER:
-                        ls = "<font color=blue>" + t + "</font>" + lineTerminator;
+                        ls += "<font color=blue>" + t + "</font>" + lineTerminator;
                         break;
                     case StoredProcessContextLineType.SPCT_LTJOBMSG:
-                        ls = t + lineTerminator;
+                        ls += t + lineTerminator;
                         break;
                     case StoredProcessContextLineType.SPCT_LTNOTE_BANNER:
-                        ls = "<big>" + t + "</big>" + lineTerminator;
+                        ls += "<big>" + t + "</big>" + lineTerminator;
                         break;
                     case StoredProcessContextLineType.SPCT_LTCMPLXWARN:
-                        ls = "<em><font color=green>" + t + "</font></em>" + lineTerminator;
+                        ls += "<em><font color=green>" + t + "</font></em>" + lineTerminator;
                         break;
                     default:
-                        ls = t + lineTerminator;
+                        ls += t + lineTerminator;
                         break;
                 }
                 l[i + 1] = ls;
