@@ -113,9 +113,9 @@ namespace GARRETRA.BI.StoredProcessService
 				{
 					return;
 				}
-				// Created already owned, so other threads calling ServerFromSessionId block until
-				// the unlock.
-				Mutex m = new Mutex(true);
+				// Taken once by WaitOne below, so other threads calling ServerFromSessionId block
+				// until the unlock.
+				Mutex m = new Mutex(false);
 				_sessionLocks.Add(sessionId, m);
 				m.WaitOne();
 			}
@@ -159,9 +159,11 @@ namespace GARRETRA.BI.StoredProcessService
 		public static ExecutionContext ServerFromSessionId(string sessionId)
 		{
 			// Waits for a session still being set up before looking it up.
-			if (_sessionLocks.ContainsKey(sessionId))
+			Mutex m;
+			lock (_sessionLocks)
+				_sessionLocks.TryGetValue(sessionId, out m);
+			if (m != null)
 			{
-				Mutex m = _sessionLocks[sessionId];
 				m.WaitOne();
 				m.ReleaseMutex();
 			}
@@ -285,9 +287,11 @@ namespace GARRETRA.BI.StoredProcessService
 			if (String.IsNullOrEmpty(sessionId))
 				return;
 
-			if (_sessionLocks.ContainsKey(sessionId))
+			Mutex m;
+			lock (_sessionLocks)
+				_sessionLocks.TryGetValue(sessionId, out m);
+			if (m != null)
 			{
-				Mutex m = _sessionLocks[sessionId];
 				m.WaitOne();
 				m.ReleaseMutex();
 			}

@@ -9,6 +9,7 @@ using GARRETRA.BI.StoredProcessService.Exec;
 using GARRETRA.BI.StoredProcessService.IO;
 using Xunit;
 using Status = GARRETRA.BI.StoredProcessService.Exec.Execution.ExecutionStatusOptions;
+using ExecutionContext = GARRETRA.BI.StoredProcessService.Exec.ExecutionContext;
 
 namespace Tests
 {
@@ -56,6 +57,7 @@ namespace Tests
 				string text = ReadToEnd(output);
 				Assert.Equal("Input=hello Other=&OTHER\nRegion=East\n", text);
 				Assert.Equal(Status.Finished, run.WaitForCompletion());
+				Assert.Equal("text/plain", output.ContentType);
 				Assert.Null(output.GetHeaderValue("x-test", false));
 				Assert.Equal("1", output.GetHeaderValue("x-test", true));
 				output.Rewind();
@@ -127,7 +129,10 @@ namespace Tests
 		{
 			string id = StartSession("600");
 			StoredProcess again = Repo.Load("Session");
-			using (Execution run = again.Execute(id))
+			again.SessionId = id;
+			ExecutionContext context = again.ExecutionContext;
+			Assert.NotNull(context.Workspace);
+			using (Execution run = again.Execute(context))
 				Assert.Equal("011", Macro(run, "COUNTER"));
 			StoredProcess.DeleteSession(id);
 			Assert.Equal("Invalid Session Id: " + id, Assert.Throws<NotSupportedException>(() => again.Execute(id)).Message);

@@ -108,9 +108,13 @@ namespace GARRETRA.BI.StoredProcessService.Exec
                 }
                 else if (StoredProcess.ServerType == StoredProcess.ServerTypes.StoredProcess)
                 {
-                    // Stored process "server" of type StoredProcess...
-                    _connection = ConnectionService.CreateObjectByUserContext(null, StoredProcess.LogicalServer.Name, StoredProcess.UserContext);
-                    _stp = (GARRETRAStoredProcess.StoredProcessServer)_connection.Interface;
+                    // Stored process "server" of type StoredProcess... A context rebound to a
+                    // session already holds that session's server and opens no connection.
+                    if (_stp == null)
+                    {
+                        _connection = ConnectionService.CreateObjectByUserContext(null, StoredProcess.LogicalServer.Name, StoredProcess.UserContext);
+                        _stp = (GARRETRAStoredProcess.StoredProcessServer)_connection.Interface;
+                    }
                 }
                 else
                 {

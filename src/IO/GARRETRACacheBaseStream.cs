@@ -30,13 +30,14 @@ namespace GARRETRA.BI.StoredProcessService.IO
         }
 
         /// <summary>
-        /// An exact "Content-type" match ends the search at once. Otherwise the last match that
-        /// differs only in case wins.
+        /// Headers are processed first, as in GetHeaders. An exact "Content-type" match ends the
+        /// search at once. Otherwise the last match that differs only in case wins.
         /// </summary>
         public virtual string ContentType
         {
             get
             {
+                this.ProcessHeaderInfo();
                 string ct = null;
                 for (int i = 0; i < _hdrNames.Count; i++)
                 {

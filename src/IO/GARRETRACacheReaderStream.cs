@@ -135,7 +135,7 @@ namespace GARRETRA.BI.StoredProcessService.IO
                 // from reading the cache again.
                 _hdrNames = new List<string>(aryPropNames.Length);
                 _hdrValues = new List<string>(aryPropValues.Length);
-                for (int i = aryPropNames.GetLowerBound(0); i < aryPropNames.Length; i++)
+                for (int i = aryPropNames.GetLowerBound(0); i <= aryPropNames.GetUpperBound(0); i++)
                 {
                     string tmpName = (string)aryPropNames.GetValue(i);
                     // Only cache properties prefixed "HTTP:" (matched in any case) count as
