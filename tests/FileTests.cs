@@ -63,7 +63,8 @@ namespace Tests
 			string path = Path.Combine(Repo.NewFolder(), "text.txt");
 			GARRETRATextWriterStream writer = new GARRETRATextWriterStream(Assign(path, "").OpenTextStream(StreamOpenMode.StreamOpenModeForWriting, 80));
 			byte[] text = Encoding.Default.GetBytes("héllo\nworld");
-			writer.Write(text, 0, text.Length);
+			writer.Write(text, 0, 2);
+			writer.Write(text, 2, text.Length - 2);
 			Assert.Equal(text.Length, writer.Position);
 			Assert.Equal("Buffer is too small for given offset and count (buffer length 12, offset 1, count 12)", Assert.Throws<NotSupportedException>(() => writer.Write(text, 1, text.Length)).Message);
 			writer.Close();

@@ -15,6 +15,7 @@ namespace GARRETRA.BI.StoredProcessService.IO
         private TextStream _txtWrtr;
 
         private bool _closed = false;
+        private System.Text.Decoder _decoder = System.Text.Encoding.Default.GetDecoder();
 
         [CLSCompliant(false)]
         public GARRETRATextWriterStream(TextStream binwrtr)
@@ -33,8 +34,10 @@ namespace GARRETRA.BI.StoredProcessService.IO
             if (buffer.Length <= offset) throw new NotSupportedException(Localize.Text("Buffer is too small for given offset, buffer.Length", new string[] { buffer.Length.ToString(Utils.InvariantCulture), offset.ToString(Utils.InvariantCulture) }));
             if (buffer.Length < offset + count) throw new NotSupportedException(Localize.Text("Buffer is too small for given offset and count", new string[] { buffer.Length.ToString(Utils.InvariantCulture), offset.ToString(Utils.InvariantCulture), count.ToString(Utils.InvariantCulture) }));
             // Bytes are decoded with the system default code page before the text stream receives
-            // them; Position still advances by the byte count.
-            string tmp = System.Text.Encoding.Default.GetString(buffer, offset, count);
+            // them; Position still advances by the byte count. The decoder keeps the bytes of a
+            // character split across two Write calls until the rest of it arrives.
+            char[] chars = new char[_decoder.GetCharCount(buffer, offset, count)];
+            string tmp = new string(chars, 0, _decoder.GetChars(buffer, offset, count, chars, 0));
             _txtWrtr.Write(tmp);
             _position += count;
         }
