@@ -59,9 +59,9 @@ namespace GARRETRA.BI.StoredProcessService
             System.Text.StringBuilder sb = new System.Text.StringBuilder();
             for (int i = 0; i < chars.Length; i++)
             {
-                // Characters 9, 16 and 19 are copied through as they are; every other control
-                // character from 0x00 to 0x1F becomes a hex reference, so 0x0A becomes "&#x0A;".
-                if (chars[i] == 09 || chars[i] == 16 || chars[i] == 19)
+                // A tab is copied through as it is; every other control character from 0x00 to
+                // 0x1F becomes a hex reference, so 0x0A becomes "&#x0A;".
+                if (chars[i] == 09)
                     sb.Append(chars[i]);
                 else if (chars[i] >= 0x00 && chars[i] <= 0x1F)
                     sb.Append("&#x" + Convert.ToUInt32(chars[i]).ToString("X2", Utils.InvariantCulture) + ";");
@@ -131,11 +131,13 @@ namespace GARRETRA.BI.StoredProcessService
                             }
                         }
                     }
-                    if (isValidEscapeChar)
+                    // A reference above 0xFFFF becomes a surrogate pair; one past 0x10FFFF names
+                    // no character and is copied through like any other invalid reference.
+                    if (isValidEscapeChar && ui <= 0x10FFFF)
                     {
                         length = n - start;
                         sb.Append(str.Substring(start, length));
-                        sb.Append(Convert.ToChar(ui));
+                        sb.Append(ui > 0xFFFF ? char.ConvertFromUtf32((int)ui) : Convert.ToChar(ui).ToString());
                         start = m + 1;
                     }
                     else
