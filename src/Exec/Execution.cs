@@ -289,7 +289,7 @@ namespace GARRETRA.BI.StoredProcessService.Exec
             if (_executionContext.StoredProcess.ServerType == StoredProcess.ServerTypes.StoredProcess)
             {
                 string[] sn = { "_ARCHIVE_FULLPATH" };
-                Array sn2 = (Array)sn;
+                Array sn2 = sn;
                 Array sv;
                 _executionContext.StoredProcessContext.GetOutputParameters(ref sn2, out sv);
                 // Only one name was requested, so element 0 holds its value.
@@ -305,11 +305,11 @@ namespace GARRETRA.BI.StoredProcessService.Exec
 
                 if (!string.IsNullOrEmpty(_executionContext._archiveFullPath))
                 {
-                    string[,] millKeywords = { { "", "" } };
+                    string[,] keywords = { { "", "" } };
                     // BrowseResultPackage takes its keyword argument as a by-ref Array. A local
                     // one-row, two-column array is built so it can be passed by reference.
-                    Array millKeywordsArray = millKeywords;
-                    _resultPackage = resultsService.BrowseResultPackage("ARCHIVE", _executionContext._archiveFullPath, ref millKeywordsArray);
+                    Array keywordsArray = keywords;
+                    _resultPackage = resultsService.BrowseResultPackage("ARCHIVE", _executionContext._archiveFullPath, ref keywordsArray);
                     return _resultPackage;
                 }
                 else
@@ -402,9 +402,7 @@ namespace GARRETRA.BI.StoredProcessService.Exec
                 CheckedWaitForCompletion();
 
                 //Create a new WebDAV class
-                WebDAV wd =  new WebDAV(_executionContext._collectionURL, _executionContext._httpUser, _executionContext._httpPassword.ConvertToString());
-
-                return wd;
+                return new WebDAV(_executionContext._collectionURL, _executionContext._httpUser, _executionContext._httpPassword.ConvertToString());
             }
         }
 
@@ -504,7 +502,7 @@ namespace GARRETRA.BI.StoredProcessService.Exec
                         // Get the session timeout duration from the session
                         string[] sn = { "_SESSION_TIMEOUT" };
                         string[] sv = null;
-                        Array sn2 = (Array)sn;
+                        Array sn2 = sn;
                         Array sv2;
                         _executionContext.StoredProcessContext.GetOutputParameters(ref sn2, out sv2);
                         sv = (string[])sv2;
@@ -716,8 +714,9 @@ namespace GARRETRA.BI.StoredProcessService.Exec
         public ExecutionStatusOptions WaitForCompletion(int timeout)
         {
             // With no thread assigned, or on the execution thread itself (in an ExecutionComplete
-            // handler), the current status is returned immediately, for example NotStarted. A timed wait that runs out returns the status at that moment, which may
-            // still be Running.
+            // handler), the current status is returned immediately, for example NotStarted. A
+            // timed wait that runs out returns the status at that moment, which may still be
+            // Running.
             if (ExecutionThread != null && ExecutionThread != Thread.CurrentThread)
                 ExecutionThread.Join(timeout);
             return _executionStatus;
@@ -937,10 +936,10 @@ namespace GARRETRA.BI.StoredProcessService.Exec
             values = null;
             if (_executionContext.StoredProcess.ServerType == StoredProcess.ServerTypes.StoredProcess)
             {
-                Array sn2 = (Array)names;
-                Array sn;
-                _executionContext.StoredProcessContext.GetOutputParameters(ref sn2, out sn);
-                values = (string[])sn;
+                Array nameArray = names;
+                Array valueArray;
+                _executionContext.StoredProcessContext.GetOutputParameters(ref nameArray, out valueArray);
+                values = (string[])valueArray;
             }
             else if (_executionContext.StoredProcess.ServerType == StoredProcess.ServerTypes.Workspace)
             {

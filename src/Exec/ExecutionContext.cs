@@ -362,16 +362,16 @@ namespace GARRETRA.BI.StoredProcessService.Exec
                         //
                         // Don't overwrite prompts if they already have values...
                         Collection<WebDavServer> servers = WebDavServers.GetWebDavServers(StoredProcess.UserContext);
-                        Uri cblUri = new Uri(_collectionURL);
+                        Uri collectionUri = new Uri(_collectionURL);
                         WebDavServer webDavServer = null;
                         // The first configured server with the same scheme, host and port wins. If
                         // none matches, proxy and credentials come only from the prompts.
                         foreach (WebDavServer server in servers)
                         {
                             // Assumes scheme+host+port combo is the qualifier for a collection to match a server...
-                            if ((server.ServerUri.Scheme == cblUri.Scheme) &&
-                                (server.ServerUri.Host == cblUri.Host) &&
-                                (server.ServerUri.Port == cblUri.Port))
+                            if ((server.ServerUri.Scheme == collectionUri.Scheme) &&
+                                (server.ServerUri.Host == collectionUri.Host) &&
+                                (server.ServerUri.Port == collectionUri.Port))
                             {
                                 webDavServer = server;
                                 break;
@@ -582,10 +582,10 @@ namespace GARRETRA.BI.StoredProcessService.Exec
             {
                 Utils.Log.DebugFormat("Prompt Values before execution ");
                 // The sorted copy is only for readable logging, and _HTTP_PASSWORD is masked.
-                SortedList<string, string> sortedPromptsAsThey = new SortedList<string, string>(prompts);
-                foreach (string key in sortedPromptsAsThey.Keys)
+                SortedList<string, string> sortedPrompts = new SortedList<string, string>(prompts);
+                foreach (string key in sortedPrompts.Keys)
                 {
-                    string shownValue = key.Equals("_HTTP_PASSWORD") ? "********" : sortedPromptsAsThey[key];
+                    string shownValue = key.Equals("_HTTP_PASSWORD") ? "********" : sortedPrompts[key];
                     Utils.Log.DebugFormat("  {0} = {1}", key, shownValue);
                 }
             }
