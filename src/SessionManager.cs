@@ -64,7 +64,7 @@ namespace GARRETRA.BI.StoredProcessService
 		{
 
 
-			List<string> xList = new List<string>();
+			List<string> expiredIds = new List<string>();
 
 			while (true)
 			{
@@ -78,18 +78,18 @@ namespace GARRETRA.BI.StoredProcessService
 					{
 						foreach (SessionInfo si in _sessions.Values)
 						{
-							TimeSpan xTime = DateTime.Now - si.LastUsed;
+							TimeSpan idleTime = DateTime.Now - si.LastUsed;
 
-							if (xTime > si.Timeout)
+							if (idleTime > si.Timeout)
 							{
 								// Ids are collected first because removing entries while
 								// enumerating the dictionary would throw.
-								xList.Add(si.Id);
+								expiredIds.Add(si.Id);
 							}
 						}
 
-						xList.ForEach(delegate(string id) { PrivateRemoveSession(id); });
-						xList.Clear();
+						expiredIds.ForEach(delegate(string id) { PrivateRemoveSession(id); });
+						expiredIds.Clear();
 					}
 				}
 			}

@@ -146,9 +146,9 @@ namespace GARRETRA.BI.StoredProcessService
 			if (prompt == null)
 			{
 				// It isn't defined - create a double prompt
-				DoubleDefinition text = new DoubleDefinition(name);
-				this.PromptValues.getPromptGroup().addPromptDefinition(text);
-				prompt = text;
+				DoubleDefinition number = new DoubleDefinition(name);
+				this.PromptValues.getPromptGroup().addPromptDefinition(number);
+				prompt = number;
 			}
 			// And set the value
 			this.PromptValues.setPromptValue(prompt, value);
@@ -454,8 +454,7 @@ namespace GARRETRA.BI.StoredProcessService
 		public Execution BeginExecute()
 		{
 			// Uses the session id stored on this object, which starts as an empty string.
-			Execution execute = BeginExecute(this.SessionId);
-			return execute;
+			return BeginExecute(this.SessionId);
 		}
 
 		public Execution BeginExecute(ExecutionContext executionContext)
@@ -501,8 +500,7 @@ namespace GARRETRA.BI.StoredProcessService
 
 		public Execution Execute()
 		{
-			Execution execute = Execute(this.SessionId);
-			return execute;
+			return Execute(this.SessionId);
 		}
 
 		public Execution Execute(ExecutionContext executionContext)
