@@ -20,10 +20,10 @@ namespace GARRETRA.BI.StoredProcessService.IO
 
         private bool _headersProcessed = false;
 
-        internal GARRETRACacheReaderStream(CacheReader sasrdr, Exec.ExecutionContext executionContext, bool multipass)
+        internal GARRETRACacheReaderStream(CacheReader cacheRdr, Exec.ExecutionContext executionContext, bool multipass)
             : base(executionContext, multipass)
         {
-            _cacheRdr = sasrdr;
+            _cacheRdr = cacheRdr;
         }
 
         public override bool CanRead

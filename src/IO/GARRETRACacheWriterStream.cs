@@ -11,12 +11,12 @@ namespace GARRETRA.BI.StoredProcessService.IO
     /// </summary>
     public class GARRETRACacheWriterStream : GARRETRACacheBaseStream
     {
-        private CacheWriter _binWrtr;
+        private CacheWriter _cacheWrtr;
 
-        internal GARRETRACacheWriterStream(CacheWriter saswrtr, ExecutionContext executionContext, bool multipass)
+        internal GARRETRACacheWriterStream(CacheWriter cacheWrtr, ExecutionContext executionContext, bool multipass)
             : base(executionContext, multipass)
         {
-            _binWrtr = saswrtr;
+            _cacheWrtr = cacheWrtr;
         }
 
         public override bool CanWrite
@@ -34,21 +34,21 @@ namespace GARRETRA.BI.StoredProcessService.IO
             byte[] tmp = new byte[count];
             Array.Copy(buffer, offset, tmp, 0, count);
             Array ptrTmp = tmp;
-            _binWrtr.Write(ref ptrTmp);
+            _cacheWrtr.Write(ref ptrTmp);
             _position += count;
         }
 
         public override void Close()
         {
-            if (_binWrtr != null)
+            if (_cacheWrtr != null)
             {
-                lock (_binWrtr)
+                lock (_cacheWrtr)
                 {
                     if (!_closed)
                     {
-                        _binWrtr.Close();
-                        System.Runtime.InteropServices.Marshal.FinalReleaseComObject(_binWrtr);
-                        _binWrtr = null;
+                        _cacheWrtr.Close();
+                        System.Runtime.InteropServices.Marshal.FinalReleaseComObject(_cacheWrtr);
+                        _cacheWrtr = null;
                         _closed = true;
                     }
                 }
@@ -78,7 +78,7 @@ namespace GARRETRA.BI.StoredProcessService.IO
         public void SetHeaderValue(string name, string value)
         {
             // Setting the same name twice adds a second entry rather than replacing the first.
-            _binWrtr.SetProperty("HTTP:" + name, value);
+            _cacheWrtr.SetProperty("HTTP:" + name, value);
             _hdrNames.Add(name);
             _hdrValues.Add(value);
         }

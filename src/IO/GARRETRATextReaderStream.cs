@@ -23,11 +23,11 @@ namespace GARRETRA.BI.StoredProcessService.IO
         /// Constructs an object that encapsulates the GARRETRA TextStream functionality for
         /// reading a text input stream.
         /// </summary>
-        /// <param name="binrdr">the TextStream object to encapsulate</param>
+        /// <param name="txtrdr">the TextStream object to encapsulate</param>
         [CLSCompliant(false)]
-        public GARRETRATextReaderStream(TextStream binrdr)
+        public GARRETRATextReaderStream(TextStream txtrdr)
         {
-            _txtRdr = binrdr;
+            _txtRdr = txtrdr;
         }
 
         public override bool CanRead

@@ -18,9 +18,9 @@ namespace GARRETRA.BI.StoredProcessService.IO
         private System.Text.Decoder _decoder = System.Text.Encoding.Default.GetDecoder();
 
         [CLSCompliant(false)]
-        public GARRETRATextWriterStream(TextStream binwrtr)
+        public GARRETRATextWriterStream(TextStream txtwrtr)
         {
-            _txtWrtr = binwrtr;
+            _txtWrtr = txtwrtr;
         }
 
         public override bool CanWrite
