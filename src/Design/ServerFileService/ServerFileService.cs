@@ -50,7 +50,7 @@ namespace GARRETRA.BI.StoredProcessService.Design.ServerFileService
                 Array emptyArray = new Boolean[] { };
                 string directoryName;
                 System.Array members;
-                System.Array emptyArrayString;
+                System.Array typeNames;
                 System.Array typeCategory;
                 System.Array size;
                 System.Array dateArray;
@@ -63,7 +63,7 @@ namespace GARRETRA.BI.StoredProcessService.Design.ServerFileService
                                 ref emptyArray,
                                 out directoryName,
                                 out members,
-                                out emptyArrayString,
+                                out typeNames,
                                 out typeCategory,
                                 out size,
                                 out dateArray,
@@ -89,7 +89,7 @@ namespace GARRETRA.BI.StoredProcessService.Design.ServerFileService
                         result[i] = new FileInfo(
                                             path,
                                             (string)members.GetValue(i),
-                                            (string)emptyArrayString.GetValue(i),
+                                            (string)typeNames.GetValue(i),
                                             (int)size.GetValue(i),
                                             (DateTime)dateArray.GetValue(i),
                                             (string)engine.GetValue(i));
@@ -157,12 +157,12 @@ namespace GARRETRA.BI.StoredProcessService.Design.ServerFileService
         {
             // Creates the folder, then finds it again by listing its parent. Returns null if no
             // listed folder matches the new name.
-            string directoryName, filename;
+            string directoryName, parentName;
             // Here the first out value receives the last path element and the second receives its
             // parent. The MakeDirectory call, the listing and the match below rely on that order.
-            this.FileService.SplitName(path, out directoryName, out filename);
-            this.FileService.MakeDirectory(filename, directoryName);
-            DirectoryInfo[] dirs = GetDirectories(filename);
+            this.FileService.SplitName(path, out directoryName, out parentName);
+            this.FileService.MakeDirectory(parentName, directoryName);
+            DirectoryInfo[] dirs = GetDirectories(parentName);
             DirectoryInfo info = null;
             for (int i = 0; i < dirs.Length; ++i)
             {
@@ -321,9 +321,9 @@ namespace GARRETRA.BI.StoredProcessService.Design.ServerFileService
                     }
                 }
 
-                String fileRef = "";
+                String filerefName = "";
 
-                fileref = (Fileref)this.FileService.AssignFileref("", "DISK", filename, "", out fileRef);
+                fileref = (Fileref)this.FileService.AssignFileref("", "DISK", filename, "", out filerefName);
                 textStream = fileref.OpenTextStream(StreamOpenMode.StreamOpenModeForWriting, 4096);
                 textStream.Separator = "\r\n";
                 // CRLF is first folded to LF so existing pairs are not doubled, then every LF
@@ -365,9 +365,9 @@ namespace GARRETRA.BI.StoredProcessService.Design.ServerFileService
             System.Text.StringBuilder sb = new StringBuilder(65536);
             try
             {
-                string fileRef = "";
+                string filerefName = "";
 
-                fileref = (Fileref)this.FileService.AssignFileref("", "DISK", filename, "", out fileRef);
+                fileref = (Fileref)this.FileService.AssignFileref("", "DISK", filename, "", out filerefName);
                 textStream = fileref.OpenTextStream(StreamOpenMode.StreamOpenModeForReading, 65536);
                 System.Array lineNums, lines;
                 // The loop stops at the first batch that returns no lines. An empty file gives an
@@ -447,14 +447,14 @@ namespace GARRETRA.BI.StoredProcessService.Design.ServerFileService
             this._logicalServer = logicalServer;
             this._workspace = (Workspace_1_2)GrabWorkSpace(this._userContext, this._logicalServer);
             this._fileService = Workspace.FileService;
-            Array emptyArray;
+            Array info;
             Array citation;
             // Index 1 of the first array gives the version, index 2 the OS name and index 4 the OS
             // version. The array must therefore have at least five elements.
-            this.Workspace.Utilities.HostSystem.GetInfo(out emptyArray, out citation);
-            this._osName = (string)emptyArray.GetValue(2);
-            this._osVersion = (string)emptyArray.GetValue(4);
-            this._garretraVersion = (string)emptyArray.GetValue(1);
+            this.Workspace.Utilities.HostSystem.GetInfo(out info, out citation);
+            this._osName = (string)info.GetValue(2);
+            this._osVersion = (string)info.GetValue(4);
+            this._garretraVersion = (string)info.GetValue(1);
         }
 
         /// <summary>
@@ -618,7 +618,7 @@ namespace GARRETRA.BI.StoredProcessService.Design.ServerFileService
     {
         private string _parentPath;
         private string _name;
-        private DateTime _lastModed;
+        private DateTime _lastModified;
 
         /// <summary>
         /// Created only by Server.GetInfo. The values are a snapshot of the listing and are never
@@ -628,7 +628,7 @@ namespace GARRETRA.BI.StoredProcessService.Design.ServerFileService
         {
             _parentPath = parentPath;
             _name = name;
-            _lastModed = modTime;
+            _lastModified = modTime;
         }
 
         /// <summary>
@@ -652,7 +652,7 @@ namespace GARRETRA.BI.StoredProcessService.Design.ServerFileService
         /// </summary>
         public DateTime LastModified
         {
-            get { return _lastModed; }
+            get { return _lastModified; }
         }
     }
     /// <summary>
@@ -665,7 +665,7 @@ namespace GARRETRA.BI.StoredProcessService.Design.ServerFileService
         private string _typeName;
         private string _engine;
         private int _size;
-        private DateTime _lastModed;
+        private DateTime _lastModified;
 
         /// <summary>
         /// Created only by Server.GetInfo. The values are a snapshot of the listing and are never
@@ -677,7 +677,7 @@ namespace GARRETRA.BI.StoredProcessService.Design.ServerFileService
             _name = name;
             _typeName = typeName;
             _size = size;
-            _lastModed = modTime;
+            _lastModified = modTime;
             _engine = engine;
         }
 
@@ -720,7 +720,7 @@ namespace GARRETRA.BI.StoredProcessService.Design.ServerFileService
         /// </summary>
         public DateTime LastModified
         {
-            get { return _lastModed; }
+            get { return _lastModified; }
         }
 
         /// <summary>
