@@ -15,12 +15,12 @@ namespace GARRETRA.BI.StoredProcessService
 		internal static String Text(String key)
 		{
 			// A missing key is logged but not replaced, so callers get null.
-			string xrValue = _rm.GetString(key);
-			if (xrValue == null)
+			string value = _rm.GetString(key);
+			if (value == null)
 				Utils.Log.ErrorFormat("Resource string missing for key: {0}", key);
 			if (Utils.Log.IsDebugEnabled)
-				Utils.Log.DebugFormat("Resource string retrieved\r\n\tKey:'{0}'\r\n\tValue:'{1}'", key, xrValue);
-			return _rm.GetString(key);
+				Utils.Log.DebugFormat("Resource string retrieved\r\n\tKey:'{0}'\r\n\tValue:'{1}'", key, value);
+			return value;
 		}
 
 		internal static string Text(string key, params object[] p)

@@ -61,7 +61,7 @@ namespace GARRETRA.BI.StoredProcessService
             {
                 // A tab is copied through as it is; every other control character from 0x00 to
                 // 0x1F becomes a hex reference, so 0x0A becomes "&#x0A;".
-                if (chars[i] == 09)
+                if (chars[i] == '\t')
                     sb.Append(chars[i]);
                 else if (chars[i] >= 0x00 && chars[i] <= 0x1F)
                     sb.Append("&#x" + Convert.ToUInt32(chars[i]).ToString("X2", Utils.InvariantCulture) + ";");

@@ -79,12 +79,12 @@ namespace GARRETRA.BI.StoredProcessService
 					throw new InvalidOperationException(Localize.Text("This entry ({0}) represents a collection, not a file", m_uri));
 				}
 				else
-					return URI_Stream;
+					return UriStream;
 
 			}
 		}
 
-		private Stream URI_Stream
+		private Stream UriStream
 		{
 			get
 			{
@@ -93,8 +93,8 @@ namespace GARRETRA.BI.StoredProcessService
 
 				try
 				{
-					DavRequest Req = m_davContext.CreateRequest(m_uri, "GET");
-					request = Req.Request;
+					DavRequest davRequest = m_davContext.CreateRequest(m_uri, "GET");
+					request = davRequest.Request;
 					Utils.Log.Debug("WebDav Request Headers: " + request.Headers);
 					response = (HttpWebResponse)request.GetResponse();
 					Utils.Log.Debug("WebDav response Headers: " + response.Headers);
