@@ -156,9 +156,12 @@ namespace GARRETRA.BI.StoredProcessService
 			}
 		}
 
-		public static ExecutionContext ServerFromSessionId(string sessionId)
+		/// <summary>
+		/// Waits for a session still being set up. The mutex is read under the lock, but waited
+		/// for outside it, because UnlockSession needs that lock to release it.
+		/// </summary>
+		static void WaitForUnlock(string sessionId)
 		{
-			// Waits for a session still being set up before looking it up.
 			Mutex m;
 			lock (_sessionLocks)
 				_sessionLocks.TryGetValue(sessionId, out m);
@@ -167,6 +170,12 @@ namespace GARRETRA.BI.StoredProcessService
 				m.WaitOne();
 				m.ReleaseMutex();
 			}
+		}
+
+		public static ExecutionContext ServerFromSessionId(string sessionId)
+		{
+			// Waits for a session still being set up before looking it up.
+			WaitForUnlock(sessionId);
 			lock (_sessions)
 			{
 				if (_sessions.ContainsKey(sessionId))
@@ -287,14 +296,7 @@ namespace GARRETRA.BI.StoredProcessService
 			if (String.IsNullOrEmpty(sessionId))
 				return;
 
-			Mutex m;
-			lock (_sessionLocks)
-				_sessionLocks.TryGetValue(sessionId, out m);
-			if (m != null)
-			{
-				m.WaitOne();
-				m.ReleaseMutex();
-			}
+			WaitForUnlock(sessionId);
 
 			lock (_sessions)
 			{
